@@ -8,7 +8,6 @@ using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.Kiota.Abstractions.Serialization;
 using Portal.SharePoint.Migrate.Core.Abstractions;
-using Portal.SharePoint.Migrate.Core.Extraction;
 using Portal.SharePoint.Migrate.Core.Mapping;
 using Portal.SharePoint.Migrate.Core.Models;
 
@@ -26,17 +25,17 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         {
             // Login falls back from display name to id to the resource id, so it is never null.
             string login = u.DisplayName ?? u.Id ?? resourceId;
-            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "user", GroupKind = SpPrincipalKind.None,
+            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "user", GroupKind = SpPrincipalKind.User,
                 PrincipalLogin = login, PrincipalDisplayName = u.DisplayName, PermissionLevel = level };
         }
         if (identity?.SiteGroup is { } sg)
         {
-            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", GroupKind = SpPrincipalKind.SiteGroup,
+            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", GroupKind = SpPrincipalKind.SharePointGroup,
                 PrincipalLogin = sg.DisplayName ?? sg.Id ?? resourceId, PrincipalDisplayName = sg.DisplayName, PermissionLevel = level };
         }
         if (identity?.Group is { } g)
         {
-            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", GroupKind = SpPrincipalKind.Directory,
+            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", GroupKind = SpPrincipalKind.ActiveDirectoryGroup,
                 PrincipalLogin = g.DisplayName ?? g.Id ?? resourceId, PrincipalDisplayName = g.DisplayName, PermissionLevel = level };
         }
         return null;

@@ -1,9 +1,7 @@
 using System.Runtime.CompilerServices;
 using Azure.Core;
 using Microsoft.Graph;
-using Microsoft.Graph.Drives.Item.Root.Delta;
 using Microsoft.Graph.Models;
-using Microsoft.Graph.Sites.Item.Lists.Item.GetChanges;
 using Portal.SharePoint.Migrate.Core.Abstractions;
 using Portal.SharePoint.Migrate.Core.Mapping;
 using Portal.SharePoint.Migrate.Core.Models;

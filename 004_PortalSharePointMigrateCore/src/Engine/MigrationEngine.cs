@@ -1612,7 +1612,7 @@ public sealed class MigrationEngine
             // null URL sorts as length 0.
             foreach (var folder in folders.OrderBy(f => f.ServerRelativeUrl?.Length ?? 0))
             {
-                var metadata = DocumentLibraryFields.FindItem(libraryItems, folder.Id, folder.Name, isFolder: true);
+                var metadata = DocumentLibraryFields.FindItem(libraryItems, folder.Id, folder.Name, folder: true);
                 var simpleValues = MapSimpleFieldValues(metadata, fields, fieldMap);
 
                 // An already-copied folder still has its item mapping written again and its simple
@@ -1691,7 +1691,7 @@ public sealed class MigrationEngine
 
             await foreach (var file in _source.EnumerateFilesAsync(list.Id, cancellationToken))
             {
-                var metadata = DocumentLibraryFields.FindItem(libraryItems, file.Id, file.Name, isFolder: false);
+                var metadata = DocumentLibraryFields.FindItem(libraryItems, file.Id, file.Name, folder: false);
                 var simpleValues = MapSimpleFieldValues(metadata, fields, fieldMap);
 
                 // A file copied earlier still gets its metadata pushed again and its version
@@ -1945,7 +1945,7 @@ public sealed class MigrationEngine
                 continue;
             }
 
-            var metadata = DocumentLibraryFields.FindItem(libraryItems, folder.Id, folder.Name, isFolder: true);
+            var metadata = DocumentLibraryFields.FindItem(libraryItems, folder.Id, folder.Name, folder: true);
             if (metadata is null)
             {
                 continue;
@@ -1964,7 +1964,7 @@ public sealed class MigrationEngine
                 continue;
             }
 
-            var metadata = DocumentLibraryFields.FindItem(libraryItems, file.Id, file.Name, isFolder: false);
+            var metadata = DocumentLibraryFields.FindItem(libraryItems, file.Id, file.Name, folder: false);
             if (metadata is null)
             {
                 continue;
@@ -2220,7 +2220,7 @@ public sealed class MigrationEngine
 
             try
             {
-                if (action == LibraryObjectAclAction.None)
+                if (action == LibraryObjectAclAction.KeepInheritance)
                 {
                     inherited++;
                     continue;
@@ -2300,7 +2300,7 @@ public sealed class MigrationEngine
             var action = LibraryObjectAclPlan.Decide(acl.InheritsFromParent, priorAction);
             try
             {
-                if (action == LibraryObjectAclAction.None)
+                if (action == LibraryObjectAclAction.KeepInheritance)
                 {
                     inherited++;
                     continue;
@@ -2381,7 +2381,7 @@ public sealed class MigrationEngine
             if (principal is null)
             {
                 // An unmigrated group is accounted for in the group report, not repeated here.
-                if (PrincipalName.KindOf(permission) == PrincipalKind.User)
+                if (PrincipalName.KindOf(permission) == SpPrincipalKind.User)
                 {
                     unresolvedUsers.Add(PrincipalName.Label(permission));
                 }

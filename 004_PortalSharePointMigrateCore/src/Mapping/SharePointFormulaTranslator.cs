@@ -82,8 +82,8 @@ public static class SharePointFormulaTranslator
     public static List<(SpField Source, PortalFieldCreateRequest Mapped)> OrderForCreate(
         IReadOnlyList<(SpField Source, PortalFieldCreateRequest Mapped)> planned)
     {
-        var scalars = new List<(SpField, PortalFieldCreateRequest)>();
-        var calcs = new List<(SpField, PortalFieldCreateRequest)>();
+        var scalars = new List<(SpField Source, PortalFieldCreateRequest Mapped)>();
+        var calcs = new List<(SpField Source, PortalFieldCreateRequest Mapped)>();
         foreach (var entry in planned)
         {
             // Calculated fields whose formula did not translate have no expression and are placed
