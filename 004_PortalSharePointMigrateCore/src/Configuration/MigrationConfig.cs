@@ -21,6 +21,8 @@ public sealed class SourceConfig
     /// <summary>Secret: blank in masked copies.</summary>
     public string? ClientSecret { get; set; }
     public bool DeviceCode { get; set; }
+    /// <summary>Graph base URL, e.g. https://graph.microsoft.com/v1.0; blank keeps the real Graph.</summary>
+    public string? GraphBaseUrl { get; set; }
     public string? Username { get; set; }
     /// <summary>Secret: blank in masked copies.</summary>
     public string? Password { get; set; }
