@@ -1102,11 +1102,10 @@ public sealed class MigrationEngine
                 seen++;
                 // After a rebind every row is sent, mapped or not, because the old mappings point
                 // into the list that is gone. Otherwise a row is skipped when it is mapped under
-                // either its list-scoped key or its bare id.
+                // its list-scoped key; the bare id is shared by all lists.
                 if (rebound
-                    || (!await _state.HasMappingAsync(
-                            "item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken)
-                        && !await _state.HasMappingAsync("item", item.Id, cancellationToken)))
+                    || !await _state.HasMappingAsync(
+                            "item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken))
                 {
                     var fieldValues = new Dictionary<string, object?>();
                     foreach (var field in fields)
@@ -1463,7 +1462,7 @@ public sealed class MigrationEngine
 
             await foreach (var item in _source.EnumerateListItemsAsync(list.Id, cancellationToken))
             {
-                if (await _state.GetMappingAsync("item", item.Id, cancellationToken) is not { } portalItemId)
+                if (await _state.GetMappingAsync("item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken) is not { } portalItemId)
                 {
                     continue;
                 }
