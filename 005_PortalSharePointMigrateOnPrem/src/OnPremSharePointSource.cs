@@ -84,13 +84,13 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
     }
 
     /// <summary>
-    /// Files and list items are counted the same way, from the list's ItemCount.
+    /// List items are counted from the list's ItemCount; files are counted without the folders.
     /// </summary>
     public Task<int> CountListItemsAsync(string listId, CancellationToken cancellationToken = default)
         => Task.FromResult(ReadItemCount(listId, cancellationToken));
 
     public Task<int> CountFilesAsync(string listId, CancellationToken cancellationToken = default)
-        => Task.FromResult(ReadItemCount(listId, cancellationToken));
+        => Task.FromResult(ReadLibraryItems(ResolveList(listId), cancellationToken).Count(item => !item.IsFolder));
 
     private int ReadItemCount(string listId, CancellationToken cancellationToken)
     {
@@ -435,7 +435,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             cancellationToken.ThrowIfCancellationRequested();
             // The navigation lookup runs before the duplicate check, so it costs a round trip even
             // for a web that is skipped.
-            var mapped = MapWeb(child, CurrentNavigationInherits(child));
+            var mapped = MapWeb(child, CurrentNavigationInherits(child), parentId);
             // The seen set stops a web from being yielded twice or descended into again. Traversal
             // is depth-first: each child is followed by its whole subtree before the next sibling.
             if (!seen.Add(SharePointId.Normalize(mapped.Id)))
@@ -449,9 +449,10 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         }
     }
 
-    private static SpWeb MapWeb(Web web, bool sideMenuInheritsFromParent) => new()
+    private static SpWeb MapWeb(Web web, bool sideMenuInheritsFromParent, string? parentId = null) => new()
     {
         Id = web.Id.ToString(),
+        ParentId = parentId,
         Title = web.Title,
         Url = web.Url,
         Description = web.Description,
@@ -564,20 +565,20 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
                 notes.GetValueOrDefault(field.Id));
             if (calculated.TryGetValue(field.Id, out var calc))
             {
-                map["resultType"] = calc.OutputType.ToString();
+                map["outputType"] = calc.OutputType.ToString();
                 if (!string.IsNullOrWhiteSpace(calc.Formula))
                     map["formula"] = calc.Formula;
             }
             yield return new SpField
             {
                 Id = field.Id.ToString(),
+                ListId = listId,
                 InternalName = field.InternalName,
-                DisplayName = field.Title ?? field.InternalName,
-                Type = field.TypeAsString ?? string.Empty,
-                Required = field.Required,
-                Hidden = field.Hidden,
-                ReadOnly = field.ReadOnlyField,
-                DefaultValue = field.DefaultValue,
+                Title = field.Title ?? field.InternalName,
+                FieldType = field.TypeAsString ?? string.Empty,
+                IsRequired = field.Required,
+                IsHidden = field.Hidden,
+                IsReadOnly = field.ReadOnlyField,
                 Settings = map
             };
         }
@@ -602,7 +603,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             {
                 Id = file.UniqueId.ToString(),
                 ListId = listId,
-                ParentFolderId = folder.UniqueId.ToString(),
+                ParentId = folder.UniqueId.ToString(),
                 Name = file.Name,
                 ServerRelativeUrl = file.ServerRelativeUrl
             };
@@ -765,7 +766,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         await foreach (var permission in EnumerateRoleAssignmentsAsync(
                            web,
                            webId,
-                           SpPermissionResourceKind.Web,
+                           SpPermissionResourceKind.Site,
                            cancellationToken))
             yield return permission;
     }
@@ -825,16 +826,17 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             var loginName = assignment.Member?.LoginName;
             if (OnPremLegacyPermissionTokens.TryMapLegacyRightsToScope(rightsValue, out _))
                 continue;
+            var kind = !string.IsNullOrWhiteSpace(loginName) && loginName.Contains('|')
+                ? SpPrincipalKind.User
+                : SpPrincipalKind.SharePointGroup;
             yield return new SpPermission
             {
-                Id = assignment.PrincipalId.ToString(),
                 ResourceId = resourceId,
                 ResourceKind = resourceKind,
-                PrincipalId = assignment.PrincipalId.ToString(),
-                PrincipalKind = !string.IsNullOrWhiteSpace(loginName) && loginName.Contains('|')
-                    ? SpPrincipalKind.User
-                    : SpPrincipalKind.Group,
-                RightsValue = rightsValue
+                PrincipalLogin = loginName ?? assignment.PrincipalId.ToString(),
+                PrincipalType = kind == SpPrincipalKind.User ? "user" : "group",
+                GroupKind = kind,
+                PermissionLevel = rightsValue
             };
         }
     }
