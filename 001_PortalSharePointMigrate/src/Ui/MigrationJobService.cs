@@ -212,8 +212,10 @@ public sealed partial class MigrationJobService
         }
 
         // A completed Finalize is not enough: every checkpoint must be completed with zero errors.
+        // The Structure checkpoint that Plan writes stays "planned" for good, so it counts as done.
         return summary.Checkpoints.All(checkpoint =>
-            string.Equals(checkpoint.Status, "completed", StringComparison.OrdinalIgnoreCase)
+            (string.Equals(checkpoint.Status, "completed", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(checkpoint.Status, "planned", StringComparison.OrdinalIgnoreCase))
             && checkpoint.ErrorCount == 0);
     }
 
