@@ -5,6 +5,7 @@ using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
+using Microsoft.Kiota.Abstractions.Serialization;
 using Portal.SharePoint.Migrate.Core.Abstractions;
 using Portal.SharePoint.Migrate.Core.Configuration;
 using Portal.SharePoint.Migrate.Core.Mapping;
@@ -31,7 +32,8 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         _config = config;
         _credential = CreateCredential(config);
         // The ".default" scope requests the Graph permissions already granted to the app.
-        _graph = new GraphServiceClient(_credential, ["https://graph.microsoft.com/.default"], null);
+        _graph = new GraphServiceClient(_credential, ["https://graph.microsoft.com/.default"],
+            string.IsNullOrWhiteSpace(config.GraphBaseUrl) ? null : config.GraphBaseUrl);
     }
 
     public string SourceType => "graph";
@@ -82,11 +84,14 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
                 if (string.IsNullOrWhiteSpace(version.Id))
                     continue;
 
+                // Graph lists the current version too, first; it is marked so it is not copied as a
+                // prior version.
                 collected.Add(new SpFileVersion
                 {
                     Id = version.Id,
                     FileId = file.Id,
                     Label = version.Id,
+                    IsCurrent = collected.Count == 0,
                     CreatedAt = version.LastModifiedDateTime,
                     CreatedBy = version.LastModifiedBy?.User?.DisplayName,
                     Size = version.Size,
@@ -415,8 +420,12 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         if (item.Fields?.AdditionalData == null)
             return values;
 
+        // Kiota hands JSON arrays and objects over as UntypedNode; they are turned back into the
+        // JsonElement that the lookup code below and the field mapper read.
         foreach (var pair in item.Fields.AdditionalData)
-            values[pair.Key] = pair.Value;
+            values[pair.Key] = pair.Value is UntypedNode node
+                ? JsonSerializer.Deserialize<JsonElement>(KiotaJsonSerializer.SerializeAsStream(node))
+                : pair.Value;
 
         // The keys are copied into a list first because the loop can add new keys to values.
         // Adding a key while enumerating the live Keys collection would throw.

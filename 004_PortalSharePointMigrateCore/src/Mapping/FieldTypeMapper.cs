@@ -35,7 +35,7 @@ public static class FieldTypeMapper
             "Choice" or "MultiChoice" => "choice",
             "Currency" or "Number" => "number",
             "DateTime" => field.Settings.TryGetValue("format", out var format)
-                && format?.ToString() == "DateOnly"
+                && string.Equals(format?.ToString(), "DateOnly", StringComparison.OrdinalIgnoreCase)
                     ? "date"
                     : "datetime",
             "Boolean" => "boolean",
