@@ -341,7 +341,10 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
             }, config.TenantId, config.ClientId, null);
         }
 
-        return new ClientSecretCredential(config.TenantId, config.ClientId, config.ClientSecret);
+        // A Graph base URL of its own means a cloud of its own, which the public cloud's instance
+        // list does not know.
+        return new ClientSecretCredential(config.TenantId, config.ClientId, config.ClientSecret,
+            new ClientSecretCredentialOptions { DisableInstanceDiscovery = !string.IsNullOrWhiteSpace(config.GraphBaseUrl) });
     }
 
     private static SpWeb MapSite(Site site)
