@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
 using Portal.SharePoint.Migrate.Core.State;
 using Portal.SharePoint.Migrate.Stubs.PortalServer;
 using Portal.SharePoint.Migrate.Stubs.SharePointServer;
@@ -144,6 +145,56 @@ public sealed class CliJobTests(SharePointStandInFixture sharePoint) : IClassFix
         Assert.Equal(0, (await Cli("run", "--config", Config())).Code);
 
         await AssertSiteLandedAsync();
+    }
+
+    [Fact]
+    public async Task Run_PlacesTheSiteNodeUnderThePortalRootAtOnce()
+    {
+        Assert.Equal(0, (await Cli("run", "--config", Config())).Code);
+
+        var nodes = await Get("/api/nodes");
+        JsonElement Node(string title) => nodes.Single(node => node.GetProperty("title").GetString() == title);
+        Assert.Equal(Node("Портал").GetProperty("id").GetString(), Node("Демо-сайт").GetProperty("parent_id").GetString());
+    }
+
+    [Fact]
+    public async Task Verify_CountsAListsUncopiedRowsAsMissingThoughOtherListsHaveTheirIds()
+    {
+        var config = Config();
+        Assert.Equal(0, (await Cli("run", "--config", config)).Code);
+        var (_, departments) = await ListAsync("Отделы");
+        await using (var connection = new SqliteConnection($"Data Source={StatePath}"))
+        {
+            await connection.OpenAsync();
+            foreach (var row in departments)
+            {
+                var delete = connection.CreateCommand();
+                delete.CommandText = "DELETE FROM mappings WHERE source_type = 'item' AND target_id = $guid";
+                delete.Parameters.AddWithValue("$guid", row.GetProperty("guid").GetString());
+                await delete.ExecuteNonQueryAsync();
+            }
+        }
+        MigrationStateStore.ReleaseFileLocks();
+
+        Assert.Equal(0, (await Cli("run", "--phase", "verify", "--config", config)).Code);
+
+        Assert.Contains((await StatusAsync()).Checkpoints, c => c.Phase == "Verify" && c.ErrorCount == 1);
+    }
+
+    [Fact]
+    public async Task RunItems_AfterTheListWasDeletedInPortal_RecreatesItWithItsColumnsAndValues()
+    {
+        var config = Config();
+        Assert.Equal(0, (await Cli("run", "--config", config)).Code);
+        var id = (await Get("/api/lists")).Single(list => list.GetProperty("title").GetString() == "Отделы").GetProperty("id").GetString();
+        var login = await _http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "demo" });
+        _http.DefaultRequestHeaders.Authorization = new("Bearer", (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString());
+        (await _http.DeleteAsync($"/api/lists/{id}")).EnsureSuccessStatusCode();
+
+        Assert.Equal(0, (await Cli("run", "--phase", "items", "--config", config)).Code);
+
+        var (fields, rows) = await ListAsync("Отделы");
+        Assert.Equal(["Бухгалтерия", "Отдел кадров", "ИТ-отдел"], rows.Select(row => Value(row, fields["title"])));
     }
 
     [Fact]

@@ -545,6 +545,12 @@ public sealed class MigrationEngine
             webs.Select(web => SharePointId.Normalize(web.Id)),
             StringComparer.OrdinalIgnoreCase);
 
+        // Top-level webs go under the configured ParentNodeId or, when it is blank, under the
+        // Portal's root node, as PlaceMappedNodesAsync places them.
+        var rootParent = string.IsNullOrWhiteSpace(_config.Target.ParentNodeId)
+            ? await _portal.FindPortalRootNodeIdAsync(cancellationToken)
+            : _config.Target.ParentNodeId;
+
         var pending = webs.ToList();
         // Each pass creates the webs whose in-scope parent already has a node and defers the rest,
         // so a chain N levels deep needs N passes. Example: [C under B, B under A, A at the top]
@@ -578,11 +584,8 @@ public sealed class MigrationEngine
                     continue;
                 }
 
-                // Top-level webs go under the configured ParentNodeId, which can be empty.
-                // PlaceMappedNodesAsync moves such nodes under the root only at the next Run or
-                // Resume, because it runs before the phases.
                 var parent = web.ParentId is null
-                    ? _config.Target.ParentNodeId
+                    ? rootParent
                     : await _state.GetMappingAsync("web", web.ParentId, cancellationToken);
 
                 if (web.ParentId is not null && parent is null)
@@ -629,7 +632,7 @@ public sealed class MigrationEngine
             {
                 var address = PortalAddress(web);
                 var nodeId = await _portal.CreateNodeAsync(
-                    web.Title, address, _config.Target.ParentNodeId, web.Description, cancellationToken);
+                    web.Title, address, rootParent, web.Description, cancellationToken);
                 await _state.SaveMappingAsync("web", web.Id, "node", nodeId, cancellationToken);
                 await ApplySideMenuAsync(web, nodeId, cancellationToken);
                 _log.Warning(
@@ -882,6 +885,7 @@ public sealed class MigrationEngine
         var sortOrder = 1;
         var hasTitle = false;
         var lookupTargetMap = await BuildLookupTargetMapAsync(cancellationToken);
+        var liveFieldIds = await LiveFieldIdsAsync(portalId, isLibrary, cancellationToken);
 
         // First pass: map every source field. Calculated fields are collected separately so
         // their SharePoint formulas can be translated once the full field set of the list is
@@ -944,9 +948,9 @@ public sealed class MigrationEngine
             }
 
             // The key "listId:InternalName" is the one ViewColumnsAsync and BuildFieldMapAsync
-            // read back.
+            // read back. A stored mapping counts only while the container has that column.
             var fieldKey = $"{list.Id}:{field.InternalName}";
-            if (await _state.HasMappingAsync("field", fieldKey, cancellationToken))
+            if (await HasLiveFieldMappingAsync(fieldKey, liveFieldIds, cancellationToken))
             {
                 continue;
             }
@@ -1001,7 +1005,7 @@ public sealed class MigrationEngine
         if (!isLibrary && !hasTitle)
         {
             var fieldKey = $"{list.Id}:Title";
-            if (!await _state.HasMappingAsync("field", fieldKey, cancellationToken))
+            if (!await HasLiveFieldMappingAsync(fieldKey, liveFieldIds, cancellationToken))
             {
                 var created = await _portal.CreateListFieldAsync(portalId, new PortalFieldCreateRequest
                 {
@@ -1017,6 +1021,30 @@ public sealed class MigrationEngine
 
         return errors;
     }
+
+    /// <summary>
+    /// The ids of the columns the Portal container has, or null when it cannot be read; then the
+    /// stored mappings count unchecked.
+    /// </summary>
+    private async Task<HashSet<string>?> LiveFieldIdsAsync(string portalId, bool isLibrary, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var fields = isLibrary
+                ? await _portal.GetLibraryFieldsAsync(portalId, cancellationToken)
+                : await _portal.GetListFieldsAsync(portalId, cancellationToken);
+            return fields.Select(field => field.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        }
+        catch (Exception ex)
+        {
+            _log.Warning(ex, "Не удалось прочитать колонки {Id} в Portal", portalId);
+            return null;
+        }
+    }
+
+    private async Task<bool> HasLiveFieldMappingAsync(string fieldKey, HashSet<string>? liveFieldIds, CancellationToken cancellationToken)
+        => await _state.GetMappingAsync("field", fieldKey, cancellationToken) is { } fieldId
+            && (liveFieldIds is null || liveFieldIds.Contains(fieldId));
 
     private async Task<int> MigrateListItemsAsync(CancellationToken cancellationToken)
     {
@@ -1059,6 +1087,7 @@ public sealed class MigrationEngine
                 portalListId = await _portal.CreateListAsync(
                     nodeId, list.Title, address, list.Description, cancellationToken);
                 await _state.SaveMappingAsync("list", list.Id, "list", portalListId, cancellationToken);
+                errors += await CreateContentFieldsAsync(list, portalListId, false, cancellationToken);
 
                 // If the recreated list already holds rows, the container was there all along and only
                 // some mappings were stale, so keep the existing rows and fill in the rest.
@@ -1391,15 +1420,10 @@ public sealed class MigrationEngine
         {
             var result = await _portal.QuickEditItemsAsync(portalListId, batch, cancellationToken);
 
-            // Each created row is recorded under its item id and under its list-scoped key.
+            // Each created row is recorded under its list-scoped key: item ids repeat across lists.
             foreach (var created in result.Created)
             {
                 var sourceId = created.ClientRowId.Replace("sp-", "");
-                // Each row is saved under two keys. The bare item id is shared by all lists, so
-                // the last list to write it wins. The list-scoped key keeps lists apart, and most
-                // readers try it first.
-                await _state.SaveMappingAsync(
-                    "item", sourceId, "list_item", created.Guid, cancellationToken);
                 await _state.SaveMappingAsync(
                     "item", SharePointId.ItemKey(spListId, sourceId), "list_item", created.Guid,
                     cancellationToken);
@@ -1892,7 +1916,6 @@ public sealed class MigrationEngine
             await foreach (var item in _source.EnumerateListItemsAsync(list.Id, cancellationToken))
             {
                 var portalItemRef = await _state.GetMappingAsync("item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken);
-                portalItemRef ??= await _state.GetMappingAsync("item", item.Id, cancellationToken);
                 if (portalItemRef is null)
                 {
                     continue;
@@ -2286,10 +2309,9 @@ public sealed class MigrationEngine
 
         await foreach (var acl in _source.EnumerateListItemPermissionsAsync(list.Id, cancellationToken))
         {
-            // Items are mapped under their list-scoped key or under their id alone.
+            // Items are mapped under their list-scoped key.
             var portalItemId = await _state.GetMappingAsync(
                 "item", SharePointId.ItemKey(list.Id, acl.ObjectId), cancellationToken);
-            portalItemId ??= await _state.GetMappingAsync("item", acl.ObjectId, cancellationToken);
             if (portalItemId is null)
             {
                 continue;
@@ -2446,11 +2468,11 @@ public sealed class MigrationEngine
                 {
                     var portalRef = await _state.GetMappingAsync(
                         "item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken);
-                    portalRef ??= await _state.GetMappingAsync("item", item.Id, cancellationToken);
                     if (portalRef is not null)
                     {
-                        // Rows are keyed by bare id and by list-scoped key. For the bare id, the
-                        // last list in catalog order wins.
+                        // Rows are keyed by list-scoped key, and by bare id for lookup columns
+                        // with no known target list; for the bare id, the last list in catalog
+                        // order wins.
                         map[item.Id] = portalRef;
                         map[SharePointId.ItemKey(list.Id, item.Id)] = portalRef;
                     }
@@ -2492,11 +2514,6 @@ public sealed class MigrationEngine
             return byKey;
         }
 
-        if (await _state.GetMappingAsync("item", item.Id, cancellationToken) is { } byId)
-        {
-            return byId;
-        }
-
         // When both a "file" and a "folder" mapping exist for the same id, the "file" mapping
         // wins.
         if (!string.IsNullOrWhiteSpace(item.DriveItemId)
@@ -2531,8 +2548,7 @@ public sealed class MigrationEngine
                 await foreach (var item in _source.EnumerateListItemsAsync(list.Id, cancellationToken))
                 {
                     if (await _state.HasMappingAsync(
-                            "item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken)
-                        || await _state.HasMappingAsync("item", item.Id, cancellationToken))
+                            "item", SharePointId.ItemKey(list.Id, item.Id), cancellationToken))
                     {
                         mapped++;
                     }
@@ -2771,11 +2787,10 @@ public sealed class MigrationEngine
             return;
         }
 
-        // Recorded with mapping type "file" even for folders, under both keys, so lookups into
-        // library rows resolve to the Portal file or folder.
+        // Recorded with mapping type "file" even for folders, under the list-scoped key, so
+        // lookups into library rows resolve to the Portal file or folder.
         await _state.SaveMappingAsync(
             "item", SharePointId.ItemKey(listId, metadata.Id), "file", portalId, cancellationToken);
-        await _state.SaveMappingAsync("item", metadata.Id, "file", portalId, cancellationToken);
     }
 
     private async Task<int> TryUpdateLibraryFieldsAsync(
@@ -2865,7 +2880,7 @@ public sealed class MigrationEngine
             if (portalField is null)
             {
                 // The field is dropped from this map only. Its stored mapping stays in the state
-                // table.
+                // table, and CreateContentFieldsAsync creates the column again.
                 map.Remove(field.InternalName);
                 continue;
             }

@@ -620,14 +620,10 @@ public static class FieldTypeMapper
         string lookupId,
         out string portalId)
     {
-        // The list-qualified key is tried first. The bare item id is only a fallback when the
-        // field has no usable target list or the qualified key is missing.
+        // A field with a target list resolves by the list-qualified key only: the bare item id
+        // belongs to whichever list wrote it last. The bare id serves a field with no target list.
         if (TryGetLookupListId(field, out var lookupListId))
-        {
-            var key = SharePointId.ItemKey(lookupListId, lookupId);
-            if (itemIdMap.TryGetValue(key, out portalId!))
-                return true;
-        }
+            return itemIdMap.TryGetValue(SharePointId.ItemKey(lookupListId, lookupId), out portalId!);
 
         return itemIdMap.TryGetValue(lookupId, out portalId!);
     }

@@ -530,13 +530,13 @@ public static class SharePointFormulaTranslator
         private SpNode ParseExpr()
         {
             Enter();
-            var left = ParseAdd();
+            var left = ParseConcat();
             Skip();
             // Only one comparison is allowed per level. In a=b=c the second '=' is left over and
             // the formula is rejected.
             if (TryComp(out var op))
             {
-                var right = ParseAdd();
+                var right = ParseConcat();
                 Leave();
                 return new SpCall(op, [left, right]);
             }
@@ -545,25 +545,38 @@ public static class SharePointFormulaTranslator
             return left;
         }
 
+        // '&' binds looser than + and - (="a"&[x]+1 joins "a" with x+1) and is left-associative.
+        // It becomes a concat call rather than a binary node.
+        private SpNode ParseConcat()
+        {
+            var left = ParseAdd();
+            while (true)
+            {
+                Skip();
+                if (_i >= _s.Length || _s[_i] != '&')
+                {
+                    return left;
+                }
+
+                _i++;
+                left = new SpCall("concat", [left, ParseAdd()]);
+            }
+        }
+
         private SpNode ParseAdd()
         {
             var left = ParseMul();
             while (true)
             {
                 Skip();
-                if (_i >= _s.Length || (_s[_i] != '+' && _s[_i] != '-' && _s[_i] != '&'))
+                if (_i >= _s.Length || (_s[_i] != '+' && _s[_i] != '-'))
                 {
                     return left;
                 }
 
                 var op = _s[_i];
                 _i++;
-                var right = ParseMul();
-                // '&' shares its level with + and -, and is left-associative. It becomes a concat
-                // call rather than a binary node.
-                left = op == '&'
-                    ? new SpCall("concat", [left, right])
-                    : new SpBin(left, op.ToString(), right);
+                left = new SpBin(left, op.ToString(), ParseMul());
             }
         }
 
