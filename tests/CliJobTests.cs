@@ -86,9 +86,12 @@ public sealed class CliJobTests(SharePointStandInFixture sharePoint) : IClassFix
     private async Task<JsonElement[]> Get(string path) =>
         (await _http.GetFromJsonAsync<JsonElement>(path)).EnumerateArray().ToArray();
 
+    private async Task<string?> ListIdAsync(string title) =>
+        (await Get("/api/lists")).Single(list => list.GetProperty("title").GetString() == title).GetProperty("id").GetString();
+
     private async Task<(Dictionary<string, string> Fields, JsonElement[] Rows)> ListAsync(string title)
     {
-        var id = (await Get("/api/lists")).Single(list => list.GetProperty("title").GetString() == title).GetProperty("id").GetString();
+        var id = await ListIdAsync(title);
         var fields = (await Get($"/api/lists/{id}/fields"))
             .ToDictionary(field => field.GetProperty("internal_name").GetString()!, field => field.GetProperty("id").GetString()!);
         return (fields, await Get($"/api/lists/{id}/items"));
@@ -99,7 +102,7 @@ public sealed class CliJobTests(SharePointStandInFixture sharePoint) : IClassFix
     private static string Attachments(JsonElement row) =>
         string.Join(" ", row.GetProperty("attachments").EnumerateArray().Select(a => a.GetProperty("file_name").GetString()));
 
-    /// <summary>Both lists share item ids 1–3: each must land whole, with its own attachments and lookups.</summary>
+    /// <summary>Both lists share item ids 1–3: each must land whole, with its own attachments, lookups and views.</summary>
     private async Task AssertSiteLandedAsync()
     {
         var (departmentFields, departments) = await ListAsync("Отделы");
@@ -111,6 +114,8 @@ public sealed class CliJobTests(SharePointStandInFixture sharePoint) : IClassFix
         Assert.Equal(["план.txt", "", "акт.txt расчёт.txt", ""], tasks.Select(Attachments));
         var department = tasks[0].GetProperty("values").GetProperty(taskFields["department"]);
         Assert.Equal(departments[2].GetProperty("guid").GetString(), department.GetProperty("itemId").GetString());
+        var views = await Get($"/api/lists/{await ListIdAsync("Задачи")}/views");
+        Assert.Equal(["Все задачи", "Открытые"], views.Select(view => view.GetProperty("title").GetString()).Order(StringComparer.Ordinal));
 
         var library = (await Get("/api/libraries")).Single().GetProperty("id").GetString();
         var files = (await Get($"/api/libraries/{library}/items"))
@@ -186,7 +191,7 @@ public sealed class CliJobTests(SharePointStandInFixture sharePoint) : IClassFix
     {
         var config = Config();
         Assert.Equal(0, (await Cli("run", "--config", config)).Code);
-        var id = (await Get("/api/lists")).Single(list => list.GetProperty("title").GetString() == "Отделы").GetProperty("id").GetString();
+        var id = await ListIdAsync("Отделы");
         var login = await _http.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "demo" });
         _http.DefaultRequestHeaders.Authorization = new("Bearer", (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString());
         (await _http.DeleteAsync($"/api/lists/{id}")).EnsureSuccessStatusCode();
