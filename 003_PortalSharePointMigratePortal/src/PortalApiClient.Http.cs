@@ -62,7 +62,7 @@ public sealed partial class PortalApiClient
             form.Add(new StringContent(value), name);
     }
 
-    private static string E(string value) => Uri.EscapeDataString(value);
+    private static string Escape(string value) => Uri.EscapeDataString(value);
 
     private static string Kind(bool isLibrary) => isLibrary ? "libraries" : "lists";
 

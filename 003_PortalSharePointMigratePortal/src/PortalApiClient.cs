@@ -65,19 +65,19 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
 
     public async Task<bool> EnsureNodeParentAsync(string nodeId, string parentNodeId, CancellationToken cancellationToken)
     {
-        var node = await SendAsync<NodeWire>(HttpMethod.Get, $"nodes/{E(nodeId)}", null, cancellationToken);
+        var node = await SendAsync<NodeWire>(HttpMethod.Get, $"nodes/{Escape(nodeId)}", null, cancellationToken);
         if (node.ParentId == parentNodeId)
             return false;
-        await SendAsync<NodeWire>(HttpMethod.Patch, $"nodes/{E(nodeId)}", Body(new { ParentId = parentNodeId }), cancellationToken);
+        await SendAsync<NodeWire>(HttpMethod.Patch, $"nodes/{Escape(nodeId)}", Body(new { ParentId = parentNodeId }), cancellationToken);
         return true;
     }
 
     public async Task<bool> SetSideMenuInheritanceAsync(string nodeId, bool inherit, CancellationToken cancellationToken)
     {
-        var node = await SendAsync<NodeWire>(HttpMethod.Get, $"nodes/{E(nodeId)}", null, cancellationToken);
+        var node = await SendAsync<NodeWire>(HttpMethod.Get, $"nodes/{Escape(nodeId)}", null, cancellationToken);
         if (node.SideMenuInherits == inherit)
             return false;
-        await SendAsync<NodeWire>(HttpMethod.Patch, $"nodes/{E(nodeId)}", Body(new { SideMenuInherits = inherit }), cancellationToken);
+        await SendAsync<NodeWire>(HttpMethod.Patch, $"nodes/{Escape(nodeId)}", Body(new { SideMenuInherits = inherit }), cancellationToken);
         return true;
     }
 
@@ -98,7 +98,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     private async Task<string> CreateContainerAsync(string nodeId, string kind, string title, string address, string? description, CancellationToken cancellationToken)
     {
         var body = new { Title = title, Slug = address, Description = description };
-        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"nodes/{E(nodeId)}/{kind}", Body(body), cancellationToken)).Id;
+        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"nodes/{Escape(nodeId)}/{kind}", Body(body), cancellationToken)).Id;
     }
 
     public Task<IReadOnlyList<PortalFieldInfo>> GetListFieldsAsync(string listId, CancellationToken cancellationToken) =>
@@ -109,7 +109,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
 
     private async Task<IReadOnlyList<PortalFieldInfo>> GetFieldsAsync(string kind, string containerId, CancellationToken cancellationToken)
     {
-        var fields = await SendAsync<List<FieldWire>>(HttpMethod.Get, $"{kind}/{E(containerId)}/fields", null, cancellationToken);
+        var fields = await SendAsync<List<FieldWire>>(HttpMethod.Get, $"{kind}/{Escape(containerId)}/fields", null, cancellationToken);
         return fields.Select(f => f.ToInfo()).ToList();
     }
 
@@ -122,7 +122,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     private async Task<PortalFieldInfo> CreateFieldAsync(string kind, string containerId, PortalFieldCreateRequest request, CancellationToken cancellationToken)
     {
         var body = new { request.InternalName, request.Title, request.FieldType, request.IsRequired, request.SortOrder, request.Settings };
-        return (await SendAsync<FieldWire>(HttpMethod.Post, $"{kind}/{E(containerId)}/fields", Body(body), cancellationToken)).ToInfo();
+        return (await SendAsync<FieldWire>(HttpMethod.Post, $"{kind}/{Escape(containerId)}/fields", Body(body), cancellationToken)).ToInfo();
     }
 
     public Task SetFieldTypeAsync(string containerId, string fieldId, string fieldType, bool isLibrary, CancellationToken cancellationToken) =>
@@ -139,20 +139,20 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     }
 
     private Task PatchFieldAsync(string containerId, string fieldId, bool isLibrary, object body, CancellationToken cancellationToken) =>
-        SendAsync<FieldWire>(HttpMethod.Patch, $"{Kind(isLibrary)}/{E(containerId)}/fields/{E(fieldId)}", Body(body), cancellationToken);
+        SendAsync<FieldWire>(HttpMethod.Patch, $"{Kind(isLibrary)}/{Escape(containerId)}/fields/{Escape(fieldId)}", Body(body), cancellationToken);
 
     // ---- views ----
 
     public async Task<int> DeleteRssViewsAsync(string containerId, bool isLibrary, CancellationToken cancellationToken)
     {
-        var path = $"{Kind(isLibrary)}/{E(containerId)}/views";
+        var path = $"{Kind(isLibrary)}/{Escape(containerId)}/views";
         var views = await SendAsync<List<ViewWire>>(HttpMethod.Get, path, null, cancellationToken);
         var deleted = 0;
         foreach (var view in views.Where(v =>
             string.Equals(v.Title, "RssView", StringComparison.OrdinalIgnoreCase)
             || string.Equals(v.Slug, "rssview", StringComparison.OrdinalIgnoreCase)))
         {
-            (await SendAsync(HttpMethod.Delete, $"{path}/{E(view.Id)}", null, cancellationToken)).Dispose();
+            (await SendAsync(HttpMethod.Delete, $"{path}/{Escape(view.Id)}", null, cancellationToken)).Dispose();
             deleted++;
         }
         return deleted;
@@ -165,13 +165,13 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     public async Task<string> UpsertViewAsync(string containerId, bool isLibrary, string title, string slug, bool isDefault, int sortOrder,
         Dictionary<string, object> config, string? existingViewId, bool adoptDefault, CancellationToken cancellationToken)
     {
-        var path = $"{Kind(isLibrary)}/{E(containerId)}/views";
+        var path = $"{Kind(isLibrary)}/{Escape(containerId)}/views";
         var body = new { Title = title, Slug = slug, SortOrder = sortOrder, Config = config };
         if (!string.IsNullOrEmpty(existingViewId))
         {
             try
             {
-                return (await SendAsync<ViewWire>(HttpMethod.Put, $"{path}/{E(existingViewId)}", Body(body), cancellationToken)).Id;
+                return (await SendAsync<ViewWire>(HttpMethod.Put, $"{path}/{Escape(existingViewId)}", Body(body), cancellationToken)).Id;
             }
             catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
@@ -183,7 +183,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
         {
             var views = await SendAsync<List<ViewWire>>(HttpMethod.Get, path, null, cancellationToken);
             if (views.FirstOrDefault(v => v.IsDefault) is { } defaultView)
-                return (await SendAsync<ViewWire>(HttpMethod.Put, $"{path}/{E(defaultView.Id)}", Body(body), cancellationToken)).Id;
+                return (await SendAsync<ViewWire>(HttpMethod.Put, $"{path}/{Escape(defaultView.Id)}", Body(body), cancellationToken)).Id;
         }
 
         var created = new { Title = title, Slug = slug, SortOrder = sortOrder, Config = config, IsDefault = adoptDefault };
@@ -193,25 +193,25 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     // ---- list rows and attachments ----
 
     public async Task<int> CountListItemsAsync(string listId, CancellationToken cancellationToken) =>
-        (await SendAsync<CountAnswer>(HttpMethod.Get, $"lists/{E(listId)}/items/count", null, cancellationToken)).Count;
+        (await SendAsync<CountAnswer>(HttpMethod.Get, $"lists/{Escape(listId)}/items/count", null, cancellationToken)).Count;
 
     public Task<QuickEditResult> QuickEditItemsAsync(string listId, List<QuickEditCreateRow> rows, CancellationToken cancellationToken)
     {
         var body = new { Create = rows.Select(r => new { r.ClientRowId, r.FieldValues }) };
-        return SendAsync<QuickEditResult>(HttpMethod.Post, $"lists/{E(listId)}/quick-edit", Body(body), cancellationToken);
+        return SendAsync<QuickEditResult>(HttpMethod.Post, $"lists/{Escape(listId)}/quick-edit", Body(body), cancellationToken);
     }
 
     public Task<QuickEditResult> QuickEditUpdateItemsAsync(string listId, List<QuickEditUpdateRow> rows, CancellationToken cancellationToken)
     {
         // Refused rows come back with client_row_id set to their item_ref.
         var body = new { Update = rows.Select(r => new { r.ItemRef, r.FieldValues }) };
-        return SendAsync<QuickEditResult>(HttpMethod.Post, $"lists/{E(listId)}/quick-edit", Body(body), cancellationToken);
+        return SendAsync<QuickEditResult>(HttpMethod.Post, $"lists/{Escape(listId)}/quick-edit", Body(body), cancellationToken);
     }
 
     public async Task<string> UploadAttachmentAsync(string listId, string itemRef, string fileName, Stream content, string? contentType, CancellationToken cancellationToken)
     {
         using var form = Upload(content, fileName, contentType);
-        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"lists/{E(listId)}/items/{E(itemRef)}/attachments", form, cancellationToken)).Id;
+        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"lists/{Escape(listId)}/items/{Escape(itemRef)}/attachments", form, cancellationToken)).Id;
     }
 
     // ---- library folders, files and versions ----
@@ -220,7 +220,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
         Dictionary<string, object?>? fieldValues = null)
     {
         var body = new { Name = name, ParentId = parentFolderId, FieldValues = fieldValues };
-        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"libraries/{E(libraryId)}/folders", Body(body), cancellationToken)).Id;
+        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"libraries/{Escape(libraryId)}/folders", Body(body), cancellationToken)).Id;
     }
 
     public async Task<string> UploadFileAsync(string libraryId, string fileName, Stream content, string? parentFolderId, string? mimeType,
@@ -230,17 +230,17 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
         AddText(form, "parent_id", parentFolderId);
         AddText(form, "mime_type", mimeType);
         AddText(form, "field_values", fieldValues is null ? null : JsonSerializer.Serialize(fieldValues, Json));
-        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"libraries/{E(libraryId)}/files", form, cancellationToken)).Id;
+        return (await SendAsync<IdAnswer>(HttpMethod.Post, $"libraries/{Escape(libraryId)}/files", form, cancellationToken)).Id;
     }
 
     public Task UpdateLibraryFileFieldsAsync(string libraryId, string fileOrFolderId, Dictionary<string, object?> values, CancellationToken cancellationToken) =>
-        SendAsync<IdAnswer>(HttpMethod.Patch, $"libraries/{E(libraryId)}/items/{E(fileOrFolderId)}",
+        SendAsync<IdAnswer>(HttpMethod.Patch, $"libraries/{Escape(libraryId)}/items/{Escape(fileOrFolderId)}",
             Body(new { FieldValues = values }), cancellationToken);
 
     public async Task<int> CountArchivedVersionsAsync(string portalLibraryId, string portalFileId, CancellationToken cancellationToken)
     {
         var versions = await SendAsync<List<VersionWire>>(HttpMethod.Get,
-            $"libraries/{E(portalLibraryId)}/files/{E(portalFileId)}/versions", null, cancellationToken);
+            $"libraries/{Escape(portalLibraryId)}/files/{Escape(portalFileId)}/versions", null, cancellationToken);
         return versions.Count(v => !v.IsCurrent);
     }
 
@@ -251,11 +251,11 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
         AddText(form, "mime_type", mimeType);
         AddText(form, "comment", comment);
         AddText(form, "created_at", createdAt?.ToString("o", CultureInfo.InvariantCulture));
-        (await SendAsync(HttpMethod.Post, $"libraries/{E(portalLibraryId)}/files/{E(portalFileId)}/versions", form, cancellationToken)).Dispose();
+        (await SendAsync(HttpMethod.Post, $"libraries/{Escape(portalLibraryId)}/files/{Escape(portalFileId)}/versions", form, cancellationToken)).Dispose();
     }
 
     public Task StampFileModifiedAsync(string portalLibraryId, string portalFileId, DateTimeOffset modified, CancellationToken cancellationToken) =>
-        SendAsync<IdAnswer>(HttpMethod.Patch, $"libraries/{E(portalLibraryId)}/files/{E(portalFileId)}",
+        SendAsync<IdAnswer>(HttpMethod.Patch, $"libraries/{Escape(portalLibraryId)}/files/{Escape(portalFileId)}",
             Body(new { UpdatedAt = modified }), cancellationToken);
 
     // ---- permissions ----
@@ -272,14 +272,14 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     private async Task PutInheritanceAsync(string type, string id, string? listId, string? libraryId, bool inherit, bool copyParent, CancellationToken cancellationToken)
     {
         var body = new { Inherit = inherit, CopyParent = copyParent, ListId = listId, LibraryId = libraryId };
-        (await SendAsync(HttpMethod.Put, $"permissions/{E(type)}/{E(id)}/inheritance", Body(body), cancellationToken)).Dispose();
+        (await SendAsync(HttpMethod.Put, $"permissions/{Escape(type)}/{Escape(id)}/inheritance", Body(body), cancellationToken)).Dispose();
     }
 
     public async Task ClearFilePermissionsAsync(string libraryId, string fileId, CancellationToken cancellationToken) =>
-        (await SendAsync(HttpMethod.Delete, $"permissions/file/{E(fileId)}?library_id={E(libraryId)}", null, cancellationToken)).Dispose();
+        (await SendAsync(HttpMethod.Delete, $"permissions/file/{Escape(fileId)}?library_id={Escape(libraryId)}", null, cancellationToken)).Dispose();
 
     public async Task ClearItemPermissionsAsync(string listId, string itemId, CancellationToken cancellationToken) =>
-        (await SendAsync(HttpMethod.Delete, $"permissions/list_item/{E(itemId)}?list_id={E(listId)}", null, cancellationToken)).Dispose();
+        (await SendAsync(HttpMethod.Delete, $"permissions/list_item/{Escape(itemId)}?list_id={Escape(listId)}", null, cancellationToken)).Dispose();
 
     public async Task UpsertPermissionAsync(PortalPermissionRequest request, CancellationToken cancellationToken)
     {
@@ -295,13 +295,13 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
 
     public async Task<IReadOnlyList<PortalPrincipalOption>> SearchUsersAsync(string query, CancellationToken cancellationToken)
     {
-        var users = await SendAsync<List<PrincipalWire>>(HttpMethod.Get, $"users?search={E(query)}", null, cancellationToken);
+        var users = await SendAsync<List<PrincipalWire>>(HttpMethod.Get, $"users?search={Escape(query)}", null, cancellationToken);
         return users.Select(u => u.ToOption()).ToList();
     }
 
     public async Task<IReadOnlyList<PortalPrincipalOption>> SearchGroupsAsync(string query, CancellationToken cancellationToken)
     {
-        var groups = await SendAsync<List<PrincipalWire>>(HttpMethod.Get, $"groups?search={E(query)}", null, cancellationToken);
+        var groups = await SendAsync<List<PrincipalWire>>(HttpMethod.Get, $"groups?search={Escape(query)}", null, cancellationToken);
         return groups.Select(g => g.ToOption()).ToList();
     }
 
@@ -309,5 +309,5 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
         (await SendAsync<IdAnswer>(HttpMethod.Post, "groups", Body(new { Name = name, Description = description }), cancellationToken)).Id;
 
     public async Task AddGroupMemberAsync(string groupId, string userId, CancellationToken cancellationToken) =>
-        (await SendAsync(HttpMethod.Post, $"groups/{E(groupId)}/members", Body(new { UserId = userId }), cancellationToken)).Dispose();
+        (await SendAsync(HttpMethod.Post, $"groups/{Escape(groupId)}/members", Body(new { UserId = userId }), cancellationToken)).Dispose();
 }
