@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -24,15 +23,10 @@ public static class MigrateUiHost
     {
         var logs = new LogRingBuffer();
         await using var app = Build(options, logs);
-        // The same idle logger that MigrationJobService.ReleaseJobFiles restores.
-        Log.Logger = new LoggerConfiguration()
-            .MinimumLevel.Information()
-            .WriteTo.Sink(logs)
-            .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
-            .CreateLogger();
+        MigrationJobService.UseIdleLogger(logs);
 
         await app.StartAsync();
-        var url = BrowserUrl(options);
+        var url = $"http://{options.Host}:{options.Port}/";
         Log.Information("Migration UI is running at {Url}; jobs folder {JobsDirectory}", url, MigrationJobService.ResolveJobsRoot(options.JobsDirectory));
         if (options.OpenBrowser)
         {
@@ -57,7 +51,7 @@ public static class MigrateUiHost
         var service = new MigrationJobService(options.JobsDirectory, logs);
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls($"http://{UrlHost(options.Host)}:{options.Port}");
+        builder.WebHost.UseUrls($"http://{options.Host}:{options.Port}");
         var app = builder.Build();
 
         app.Use(async (context, next) =>
@@ -153,25 +147,6 @@ public static class MigrateUiHost
         var name = host.Trim().Trim('[', ']');
         return string.Equals(name, "localhost", StringComparison.OrdinalIgnoreCase)
             || (IPAddress.TryParse(name, out var address) && IPAddress.IsLoopback(address));
-    }
-
-    /// <summary>
-    /// IPv6 literals go in brackets inside a URL.
-    /// </summary>
-    private static string UrlHost(string host)
-    {
-        var name = host.Trim().Trim('[', ']');
-        return IPAddress.TryParse(name, out var address) && address.AddressFamily == AddressFamily.InterNetworkV6 ? $"[{name}]" : name;
-    }
-
-    /// <summary>
-    /// A wildcard bind address is opened in the browser as localhost.
-    /// </summary>
-    private static string BrowserUrl(UiHostOptions options)
-    {
-        var name = options.Host.Trim().Trim('[', ']');
-        var host = name is "0.0.0.0" or "::" or "*" or "+" ? "localhost" : UrlHost(name);
-        return $"http://{host}:{options.Port}/";
     }
 
     private static void OpenBrowser(string url)

@@ -310,13 +310,17 @@ public sealed partial class MigrationJobService
         try { Log.CloseAndFlush(); } catch { }
         // CloseAndFlush drops the file sink that holds migration.log open. The replacement logger
         // has no file sink, so the ring buffer and console keep receiving events.
-        Log.Logger = new LoggerConfiguration()
-            .MinimumLevel.Information()
-            .WriteTo.Sink(_logs)
-            .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
-            .CreateLogger();
+        UseIdleLogger(_logs);
         MigrationStateStore.ReleaseFileLocks();
     }
+
+    /// <summary>The logger while no job runs: the UI's ring buffer and the console, no file.</summary>
+    internal static void UseIdleLogger(LogRingBuffer logs) =>
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .WriteTo.Sink(logs)
+            .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
+            .CreateLogger();
 
     private static void DeleteJobDirectory(string dir)
     {
