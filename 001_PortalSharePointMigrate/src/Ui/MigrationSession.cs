@@ -4,7 +4,8 @@ using Portal.SharePoint.Migrate.Core.Models;
 namespace Portal.SharePoint.Migrate.Ui;
 
 /// <summary>
-/// One saved UI job. Config holds the unmasked secrets, so it is never sent to the page as is.
+/// One saved UI job. Config holds the unmasked secrets, so GetStatusAsync sends it to the page
+/// masked, or as is only when MigrationJobService.ExposeStoredSecrets is set.
 /// </summary>
 public sealed class MigrationSession
 {
