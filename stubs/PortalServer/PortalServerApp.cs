@@ -35,13 +35,13 @@ public static class PortalServerApp
     }
 
     /// <summary>Builds the stand-in on the given loopback URL; the caller starts it.</summary>
-    public static WebApplication Build(string url, string? usersFile = null)
+    public static WebApplication Build(string url)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
-        var store = new PortalStore(usersFile ?? Path.Combine(AppContext.BaseDirectory, "users.json"));
+        var store = new PortalStore(Path.Combine(AppContext.BaseDirectory, "users.json"));
 
         app.Use(async (context, next) =>
         {
@@ -74,12 +74,12 @@ public static class PortalServerApp
         });
 
         // ---- nodes ----
-        app.MapGet("/api/nodes", () => Answer(() => store.NodeTree().Select(n => NodeJson(store, n))));
-        app.MapGet("/api/nodes/{id}", (string id) => Answer(() => NodeJson(store, store.Node(id))));
+        app.MapGet("/api/nodes", () => Answer(() => store.NodeTree().Select(NodeJson)));
+        app.MapGet("/api/nodes/{id}", (string id) => Answer(() => NodeJson(store.Node(id))));
         app.MapPost("/api/nodes", async (HttpRequest r) =>
         {
             var b = await BodyAsync(r);
-            return Answer(() => NodeJson(store, store.CreateNode(
+            return Answer(() => NodeJson(store.CreateNode(
                 (string?)b["title"], (string?)b["slug"], (string?)b["parent_id"], (string?)b["description"])));
         });
         app.MapMethods("/api/nodes/{id}", ["PATCH"], async (string id, HttpRequest r) =>
@@ -92,7 +92,7 @@ public static class PortalServerApp
                     store.MoveNode(node, (string?)b["parent_id"]);
                 if (b["side_menu_inherits"] is not null)
                     node.SideMenuInherits = (bool)b["side_menu_inherits"]!;
-                return NodeJson(store, node);
+                return NodeJson(node);
             });
         });
         app.MapPost("/api/nodes/{id}/{kind}", async (string id, string kind, HttpRequest r) =>
@@ -321,9 +321,9 @@ public static class PortalServerApp
 
     private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
-    private static object NodeJson(PortalStore store, Node n) => new
+    private static object NodeJson(Node n) => new
     {
-        n.Id, n.Title, n.Slug, n.ParentId, depth = store.Depth(n), n.SideMenuInherits, n.Description,
+        n.Id, n.Title, n.Slug, n.ParentId, n.SideMenuInherits, n.Description,
     };
 
     private static object ContainerJson(Container c) => new

@@ -206,14 +206,6 @@ public sealed class PortalStore
     public Node Node(string id) =>
         Nodes.FirstOrDefault(n => n.Id == id) ?? throw new PortalError(404, $"Узел {id} не найден");
 
-    public int Depth(Node node)
-    {
-        var depth = 0;
-        for (var parent = node.ParentId; parent is not null; parent = Node(parent).ParentId)
-            depth++;
-        return depth;
-    }
-
     /// <summary>The tree in depth-first order, children by title.</summary>
     public List<Node> NodeTree()
     {
@@ -244,13 +236,7 @@ public sealed class PortalStore
 
     public void MoveNode(Node node, string? parentId)
     {
-        parentId = string.IsNullOrEmpty(parentId) ? null : Node(parentId).Id;
-        for (var p = parentId; p is not null; p = Node(p).ParentId)
-        {
-            if (p == node.Id)
-                throw new PortalError(400, "Узел нельзя перенести внутрь самого себя");
-        }
-        node.ParentId = parentId;
+        node.ParentId = string.IsNullOrEmpty(parentId) ? null : Node(parentId).Id;
     }
 
     // ---- lists and libraries ----
