@@ -25,7 +25,7 @@ public class ClientRuntimeContext : IDisposable
         BaseUri = new Uri(Url);
     }
 
-    public string Url { get; }
+    private string Url { get; }
     public Version RequestSchemaVersion { get; set; } = new(15, 0, 0, 0);
     public event EventHandler<WebRequestEventArgs>? ExecutingWebRequest;
 
@@ -57,7 +57,7 @@ public class ClientRuntimeContext : IDisposable
         var body = $"<Request SchemaVersion=\"{RequestSchemaVersion}\" ObjectCount=\"{_pending.Count}\" />";
         using (var response = Send("POST", new Uri(Url + "/_vti_bin/client.svc/ProcessQuery"), Encoding.UTF8.GetBytes(body), "text/xml"))
         {
-            var site = JsonSerializer.Deserialize<SiteDto>(response.GetResponseStream(), SiteSnapshot.Json)
+            var site = JsonSerializer.Deserialize<SiteData>(response.GetResponseStream(), SiteData.Json)
                 ?? throw new ServerException("Empty ProcessQuery response.");
             Snapshot = new SiteSnapshot(site, BaseUri);
         }

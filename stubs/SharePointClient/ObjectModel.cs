@@ -39,8 +39,8 @@ public abstract class SecurableObject : ClientObject
     private protected SecurableObject(ClientRuntimeContext context) : base(context) { }
 
     /// <summary>Own assignments; null when inheriting.</summary>
-    private protected abstract IReadOnlyList<RoleAssignmentDto>? Own(SiteSnapshot site);
-    private protected abstract IReadOnlyList<RoleAssignmentDto> Effective(SiteSnapshot site);
+    private protected abstract IReadOnlyList<RoleAssignmentData>? Own(SiteSnapshot site);
+    private protected abstract IReadOnlyList<RoleAssignmentData> Effective(SiteSnapshot site);
 
     public bool HasUniqueRoleAssignments => Own(Site) is not null;
 
@@ -50,18 +50,17 @@ public abstract class SecurableObject : ClientObject
 
 public sealed class Web : SecurableObject
 {
-    private readonly Func<SiteSnapshot, WebDto> _locate;
+    private readonly Func<SiteSnapshot, WebData> _locate;
 
-    internal Web(ClientRuntimeContext context, Func<SiteSnapshot, WebDto> locate) : base(context) => _locate = locate;
+    internal Web(ClientRuntimeContext context, Func<SiteSnapshot, WebData> locate) : base(context) => _locate = locate;
 
-    internal WebDto Locate(SiteSnapshot site) => _locate(site);
-    private WebDto Data => _locate(Site);
+    internal WebData Locate(SiteSnapshot site) => _locate(site);
+    private WebData Data => _locate(Site);
 
     public Guid Id => Data.Id;
     public string Title => Data.Title;
     /// <summary>Absolute URL of the web.</summary>
     public string Url => Site.Absolute(Data.ServerRelativeUrl);
-    public string ServerRelativeUrl => Data.ServerRelativeUrl;
     public string Description => Data.Description ?? "";
 
     public WebCollection Webs => new(Context, site => _locate(site).Webs
@@ -75,8 +74,8 @@ public sealed class Web : SecurableObject
     public File GetFileByServerRelativeUrl(string serverRelativeUrl)
         => new(Context, site => site.FileAt(serverRelativeUrl), _ => serverRelativeUrl);
 
-    private protected override IReadOnlyList<RoleAssignmentDto>? Own(SiteSnapshot site) => _locate(site).RoleAssignments;
-    private protected override IReadOnlyList<RoleAssignmentDto> Effective(SiteSnapshot site) => site.EffectiveAssignments(_locate(site));
+    private protected override IReadOnlyList<RoleAssignmentData>? Own(SiteSnapshot site) => _locate(site).RoleAssignments;
+    private protected override IReadOnlyList<RoleAssignmentData> Effective(SiteSnapshot site) => site.EffectiveAssignments(_locate(site));
     internal override void Validate() => _locate(Site);
 }
 
@@ -102,12 +101,12 @@ public sealed class ListCollection : ClientObjectCollection<List>
 
 public sealed class List : SecurableObject
 {
-    private readonly Func<SiteSnapshot, ListDto> _locate;
+    private readonly Func<SiteSnapshot, ListData> _locate;
 
-    internal List(ClientRuntimeContext context, Func<SiteSnapshot, ListDto> locate) : base(context) => _locate = locate;
+    internal List(ClientRuntimeContext context, Func<SiteSnapshot, ListData> locate) : base(context) => _locate = locate;
 
-    internal ListDto Locate(SiteSnapshot site) => _locate(site);
-    private ListDto Data => _locate(Site);
+    internal ListData Locate(SiteSnapshot site) => _locate(site);
+    private ListData Data => _locate(Site);
 
     public Guid Id => Data.Id;
     public string Title => Data.Title;
@@ -131,8 +130,8 @@ public sealed class List : SecurableObject
         return (list, site.Item(list, id));
     });
 
-    private protected override IReadOnlyList<RoleAssignmentDto>? Own(SiteSnapshot site) => _locate(site).RoleAssignments;
-    private protected override IReadOnlyList<RoleAssignmentDto> Effective(SiteSnapshot site) => site.EffectiveAssignments(_locate(site));
+    private protected override IReadOnlyList<RoleAssignmentData>? Own(SiteSnapshot site) => _locate(site).RoleAssignments;
+    private protected override IReadOnlyList<RoleAssignmentData> Effective(SiteSnapshot site) => site.EffectiveAssignments(_locate(site));
     internal override void Validate() => _locate(Site);
 }
 
@@ -144,9 +143,9 @@ public enum FileSystemObjectType
 
 public sealed class ListItem : SecurableObject
 {
-    private readonly Func<SiteSnapshot, (ListDto List, ItemDto Item)> _locate;
+    private readonly Func<SiteSnapshot, (ListData List, ItemData Item)> _locate;
 
-    internal ListItem(ClientRuntimeContext context, Func<SiteSnapshot, (ListDto List, ItemDto Item)> locate)
+    internal ListItem(ClientRuntimeContext context, Func<SiteSnapshot, (ListData List, ItemData Item)> locate)
         : base(context) => _locate = locate;
 
     public int Id => _locate(Site).Item.Id;
@@ -163,12 +162,12 @@ public sealed class ListItem : SecurableObject
     {
         var (list, item) = _locate(site);
         return item.Attachments.Select(attachment => new Attachment(Context, attachment.FileName,
-            $"{list.RootFolderUrl}/Attachments/{item.Id}/{attachment.FileName}"));
+            attachment.ServerRelativeUrl(list, item)));
     });
 
-    private protected override IReadOnlyList<RoleAssignmentDto>? Own(SiteSnapshot site) => _locate(site).Item.RoleAssignments;
+    private protected override IReadOnlyList<RoleAssignmentData>? Own(SiteSnapshot site) => _locate(site).Item.RoleAssignments;
 
-    private protected override IReadOnlyList<RoleAssignmentDto> Effective(SiteSnapshot site)
+    private protected override IReadOnlyList<RoleAssignmentData> Effective(SiteSnapshot site)
     {
         var (list, item) = _locate(site);
         return site.EffectiveAssignments(list, item);
@@ -188,7 +187,7 @@ public sealed class ListItem : SecurableObject
             ["Editor"] = UserValue(site, item.EditorId),
             ["FSObjType"] = item.IsFolder ? 1 : 0,
             ["UniqueId"] = item.UniqueId,
-            ["FileRef"] = SiteSnapshot.ItemUrl(list, item),
+            ["FileRef"] = item.ServerRelativeUrl(list),
             ["FileDirRef"] = SiteSnapshot.FolderUrl(list, item.Folder),
             ["ContentType"] = item.IsFolder ? "Folder" : list.BaseTemplate == 101 ? "Document" : "Item"
         };
@@ -202,7 +201,7 @@ public sealed class ListItem : SecurableObject
         return values;
     }
 
-    private static object? Convert(SiteSnapshot site, FieldDto field, JsonElement raw)
+    private static object? Convert(SiteSnapshot site, FieldData field, JsonElement raw)
     {
         if (raw.ValueKind == JsonValueKind.Null)
             return null;
@@ -233,7 +232,7 @@ public sealed class ListItem : SecurableObject
         _ => raw.ToString()
     };
 
-    private static FieldLookupValue LookupValue(SiteSnapshot site, FieldDto field, int id)
+    private static FieldLookupValue LookupValue(SiteSnapshot site, FieldData field, int id)
     {
         var target = field.LookupListId is { } listId ? site.List(listId).Items.FirstOrDefault(item => item.Id == id) : null;
         var shown = target is not null && target.Fields.TryGetValue(field.LookupField ?? "Title", out var value) ? Plain(value)?.ToString() : null;
@@ -242,7 +241,7 @@ public sealed class ListItem : SecurableObject
 
     private static FieldUserValue UserValue(SiteSnapshot site, int id)
     {
-        var user = site.User(id);
+        var user = site.Site.FindUser(id);
         return new FieldUserValue { LookupId = id, LookupValue = user?.Title ?? "", Email = user?.Email ?? "" };
     }
 }
@@ -349,9 +348,9 @@ public enum FieldType
 
 public class Field : ClientObject
 {
-    private protected readonly FieldDto Data;
+    private protected readonly FieldData Data;
 
-    private protected Field(ClientRuntimeContext context, FieldDto data) : base(context) => Data = data;
+    private protected Field(ClientRuntimeContext context, FieldData data) : base(context) => Data = data;
 
     public Guid Id => Data.Id;
     public string InternalName => Data.InternalName;
@@ -364,7 +363,6 @@ public class Field : ClientObject
     public bool Required => Data.Required;
     public bool Hidden => Data.Hidden;
     public bool ReadOnlyField => Data.ReadOnly;
-    public string? DefaultValue => Data.DefaultValue;
 
     public string SchemaXml => new XElement("Field",
         new XAttribute("ID", $"{{{Data.Id}}}"),
@@ -374,7 +372,7 @@ public class Field : ClientObject
         Data.LookupListId is { } list ? new XAttribute("List", $"{{{list}}}") : null,
         Data.AllowMultipleValues ? new XAttribute("Mult", "TRUE") : null).ToString();
 
-    internal static Field Create(ClientRuntimeContext context, FieldDto data) => data.TypeAsString switch
+    internal static Field Create(ClientRuntimeContext context, FieldData data) => data.TypeAsString switch
     {
         "Calculated" => new FieldCalculated(context, data),
         "Lookup" or "LookupMulti" => new FieldLookup(context, data),
@@ -387,7 +385,7 @@ public class Field : ClientObject
 
 public sealed class FieldCalculated : Field
 {
-    internal FieldCalculated(ClientRuntimeContext context, FieldDto data) : base(context, data) { }
+    internal FieldCalculated(ClientRuntimeContext context, FieldData data) : base(context, data) { }
 
     public FieldType OutputType => Enum.TryParse<FieldType>(Data.OutputType, out var type) ? type : FieldType.Text;
     public string Formula => Data.Formula ?? "";
@@ -395,7 +393,7 @@ public sealed class FieldCalculated : Field
 
 public sealed class FieldLookup : Field
 {
-    internal FieldLookup(ClientRuntimeContext context, FieldDto data) : base(context, data) { }
+    internal FieldLookup(ClientRuntimeContext context, FieldData data) : base(context, data) { }
 
     /// <summary>The target list id in braces.</summary>
     public string LookupList => Data.LookupListId is { } list ? $"{{{list}}}" : "";
@@ -404,19 +402,19 @@ public sealed class FieldLookup : Field
 
 public class FieldMultiChoice : Field
 {
-    internal FieldMultiChoice(ClientRuntimeContext context, FieldDto data) : base(context, data) { }
+    internal FieldMultiChoice(ClientRuntimeContext context, FieldData data) : base(context, data) { }
 
     public string[] Choices => [.. Data.Choices ?? []];
 }
 
 public sealed class FieldChoice : FieldMultiChoice
 {
-    internal FieldChoice(ClientRuntimeContext context, FieldDto data) : base(context, data) { }
+    internal FieldChoice(ClientRuntimeContext context, FieldData data) : base(context, data) { }
 }
 
 public sealed class FieldMultiLineText : Field
 {
-    internal FieldMultiLineText(ClientRuntimeContext context, FieldDto data) : base(context, data) { }
+    internal FieldMultiLineText(ClientRuntimeContext context, FieldData data) : base(context, data) { }
 
     public bool RichText => Data.RichText;
 }
@@ -446,13 +444,13 @@ public sealed class FieldUrlValue
 /// <summary>A folder of a list; the root folder has no item behind it.</summary>
 public sealed class Folder : ClientObject
 {
-    private readonly Func<SiteSnapshot, (ListDto List, ItemDto? Item)> _locate;
+    private readonly Func<SiteSnapshot, (ListData List, ItemData? Item)> _locate;
 
-    internal Folder(ClientRuntimeContext context, Func<SiteSnapshot, (ListDto List, ItemDto? Item)> locate)
+    internal Folder(ClientRuntimeContext context, Func<SiteSnapshot, (ListData List, ItemData? Item)> locate)
         : base(context) => _locate = locate;
 
     private string Path(SiteSnapshot site)
-        => _locate(site).Item is { } item ? SiteSnapshot.FolderPath(item) : "";
+        => _locate(site).Item is { } item ? item.LeafPath : "";
 
     public string Name => _locate(Site) is var (list, item) && item is not null
         ? item.Name ?? ""
@@ -471,7 +469,7 @@ public sealed class Folder : ClientObject
             .Select(locate => new File(Context, locate, snapshot =>
             {
                 var (owner, file) = locate(snapshot);
-                return SiteSnapshot.ItemUrl(owner, file);
+                return file.ServerRelativeUrl(owner);
             }));
     });
 
@@ -486,7 +484,7 @@ public sealed class Folder : ClientObject
 
     internal override void Validate() => _locate(Site);
 
-    private static Func<SiteSnapshot, (ListDto, ItemDto)> ItemRef(Guid listId, int itemId) => snapshot =>
+    private static Func<SiteSnapshot, (ListData, ItemData)> ItemRef(Guid listId, int itemId) => snapshot =>
     {
         var list = snapshot.List(listId);
         return (list, snapshot.Item(list, itemId));
@@ -500,10 +498,10 @@ public sealed class FolderCollection : ClientObjectCollection<Folder>
 
 public sealed class File : ClientObject
 {
-    private readonly Func<SiteSnapshot, (ListDto List, ItemDto Item)> _locate;
+    private readonly Func<SiteSnapshot, (ListData List, ItemData Item)> _locate;
     private readonly Func<SiteSnapshot, string> _url;
 
-    internal File(ClientRuntimeContext context, Func<SiteSnapshot, (ListDto List, ItemDto Item)> locate, Func<SiteSnapshot, string> url)
+    internal File(ClientRuntimeContext context, Func<SiteSnapshot, (ListData List, ItemData Item)> locate, Func<SiteSnapshot, string> url)
         : base(context)
     {
         _locate = locate;
@@ -535,17 +533,17 @@ public sealed class FileCollection : ClientObjectCollection<File>
 
 public sealed class FileVersionCollection : ClientObjectCollection<FileVersion>
 {
-    private readonly Func<SiteSnapshot, (ListDto List, ItemDto Item)> _file;
+    private readonly Func<SiteSnapshot, (ListData List, ItemData Item)> _file;
 
-    internal FileVersionCollection(ClientRuntimeContext context, Func<SiteSnapshot, (ListDto List, ItemDto Item)> file)
+    internal FileVersionCollection(ClientRuntimeContext context, Func<SiteSnapshot, (ListData List, ItemData Item)> file)
         : base(context, site => file(site).Item.Versions.SkipLast(1).Select(version => version.Id)
             .Select(id => new FileVersion(context, snapshot => Find(snapshot, file, id))).ToList())
         => _file = file;
 
     public FileVersion GetById(int versionId) => new(Context, site => Find(site, _file, versionId));
 
-    private static (WebDto, ListDto, ItemDto, VersionDto) Find(
-        SiteSnapshot site, Func<SiteSnapshot, (ListDto List, ItemDto Item)> file, int versionId)
+    private static (WebData, ListData, ItemData, VersionData) Find(
+        SiteSnapshot site, Func<SiteSnapshot, (ListData List, ItemData Item)> file, int versionId)
     {
         var (list, item) = file(site);
         var version = item.Versions.FirstOrDefault(candidate => candidate.Id == versionId)
@@ -556,12 +554,12 @@ public sealed class FileVersionCollection : ClientObjectCollection<FileVersion>
 
 public sealed class FileVersion : ClientObject
 {
-    private readonly Func<SiteSnapshot, (WebDto Web, ListDto List, ItemDto Item, VersionDto Version)> _locate;
+    private readonly Func<SiteSnapshot, (WebData Web, ListData List, ItemData Item, VersionData Version)> _locate;
 
-    internal FileVersion(ClientRuntimeContext context, Func<SiteSnapshot, (WebDto, ListDto, ItemDto, VersionDto)> locate)
+    internal FileVersion(ClientRuntimeContext context, Func<SiteSnapshot, (WebData, ListData, ItemData, VersionData)> locate)
         : base(context) => _locate = locate;
 
-    private VersionDto Data => _locate(Site).Version;
+    private VersionData Data => _locate(Site).Version;
 
     public int ID => Data.Id;
     public string VersionLabel => Data.Label;
@@ -569,9 +567,7 @@ public sealed class FileVersion : ClientObject
     public string CheckInComment => Data.Comment ?? "";
     public bool IsCurrentVersion => _locate(Site) is var (_, _, item, version) && item.Versions[^1] == version;
     public int Size => System.Text.Encoding.UTF8.GetByteCount(Data.Content);
-    /// <summary>Server-relative URL of the version, "{web}/_vti_history/{id}/{path}".</summary>
-    public string Url => Address(Site);
-    public User CreatedBy => new(Context, Site.User(Data.CreatedById) ?? new UserDto { Id = Data.CreatedById });
+    public User CreatedBy => new(Context, Site.Site.FindUser(Data.CreatedById) ?? new UserData { LoginName = "", Title = "" });
 
     public ClientResult<Stream> OpenBinaryStream()
     {
@@ -583,7 +579,7 @@ public sealed class FileVersion : ClientObject
     private string Address(SiteSnapshot site)
     {
         var (web, list, item, version) = _locate(site);
-        return SiteSnapshot.VersionUrl(web, list, item, version);
+        return version.ServerRelativeUrl(web, list, item);
     }
 
     internal override void Validate() => _locate(Site);
@@ -591,9 +587,9 @@ public sealed class FileVersion : ClientObject
 
 public sealed class View : ClientObject
 {
-    private readonly ViewDto _data;
+    private readonly ViewData _data;
 
-    internal View(ClientRuntimeContext context, ViewDto data) : base(context) => _data = data;
+    internal View(ClientRuntimeContext context, ViewData data) : base(context) => _data = data;
 
     public Guid Id => _data.Id;
     public string Title => _data.Title;
@@ -619,13 +615,13 @@ public sealed class ViewFieldCollection : ClientObjectCollection<string>
 
 public sealed class RoleAssignment : ClientObject
 {
-    internal RoleAssignment(ClientRuntimeContext context, SiteSnapshot site, RoleAssignmentDto data) : base(context)
+    internal RoleAssignment(ClientRuntimeContext context, SiteSnapshot site, RoleAssignmentData data) : base(context)
     {
         PrincipalId = data.PrincipalId;
         Member = Principal.Find(context, site, data.PrincipalId);
         RoleDefinitionBindings = new RoleDefinitionBindingCollection(context, _ => data.RoleDefinitionIds
             .Select(id => site.Site.RoleDefinitions.FirstOrDefault(definition => definition.Id == id))
-            .OfType<RoleDefinitionDto>()
+            .OfType<RoleDefinitionData>()
             .Select(definition => new RoleDefinition(context, definition.Name))
             .ToList());
     }
@@ -665,24 +661,22 @@ public abstract class Principal : ClientObject
 {
     private protected Principal(ClientRuntimeContext context) : base(context) { }
 
-    public abstract int Id { get; }
     public abstract string LoginName { get; }
     public abstract string Title { get; }
     public abstract PrincipalType PrincipalType { get; }
 
     internal static Principal? Find(ClientRuntimeContext context, SiteSnapshot site, int id)
-        => site.User(id) is { } user ? new User(context, user)
+        => site.Site.FindUser(id) is { } user ? new User(context, user)
             : site.Site.Groups.Any(group => group.Id == id) ? new Group(context, snapshot => snapshot.Site.Groups.First(group => group.Id == id))
             : null;
 }
 
 public sealed class User : Principal
 {
-    private readonly UserDto _data;
+    private readonly UserData _data;
 
-    internal User(ClientRuntimeContext context, UserDto data) : base(context) => _data = data;
+    internal User(ClientRuntimeContext context, UserData data) : base(context) => _data = data;
 
-    public override int Id => _data.Id;
     public override string LoginName => _data.LoginName;
     public override string Title => _data.Title;
     public override PrincipalType PrincipalType => (PrincipalType)_data.PrincipalType;
@@ -697,26 +691,23 @@ public sealed class UserCollection : ClientObjectCollection<User>
 /// <summary>A SharePoint group; its login name is its title.</summary>
 public sealed class Group : Principal
 {
-    private readonly Func<SiteSnapshot, GroupDto> _locate;
+    private readonly Func<SiteSnapshot, GroupData> _locate;
 
-    internal Group(ClientRuntimeContext context, Func<SiteSnapshot, GroupDto> locate) : base(context) => _locate = locate;
+    internal Group(ClientRuntimeContext context, Func<SiteSnapshot, GroupData> locate) : base(context) => _locate = locate;
 
-    public override int Id => _locate(Site).Id;
     public override string LoginName => _locate(Site).Title;
     public override string Title => _locate(Site).Title;
     public override PrincipalType PrincipalType => PrincipalType.SharePointGroup;
 
     public UserCollection Users => new(Context, site => _locate(site).MemberIds
-        .Select(site.User).OfType<UserDto>().Select(user => new User(Context, user)).ToList());
+        .Select(site.Site.FindUser).OfType<UserData>().Select(user => new User(Context, user)).ToList());
 
     internal override void Validate() => _locate(Site);
 }
 
-public sealed class GroupCollection : ClientObjectCollection<Group>
+public sealed class GroupCollection : ClientObject
 {
-    internal GroupCollection(ClientRuntimeContext context)
-        : base(context, site => site.Site.Groups.Select(group => group.Id)
-            .Select(id => new Group(context, snapshot => snapshot.Site.Groups.First(group => group.Id == id))).ToList()) { }
+    internal GroupCollection(ClientRuntimeContext context) : base(context) { }
 
     /// <summary>Matches the title ignoring case; an unknown name fails the query.</summary>
     public Group GetByName(string name) => new(Context, site => site.Site.Groups

@@ -29,7 +29,7 @@ public static class GraphRoutes
     /// <summary>Largest page the paged collections return, whatever $top asks, so paging is real.</summary>
     public const int PageSize = 2;
 
-    public static void Map(WebApplication app, SiteData site)
+    internal static void Map(WebApplication app, SiteData site)
     {
         app.MapGet("/v1.0/sites/{siteRef}", (HttpContext http, string siteRef) =>
             FindWeb(site, siteRef) is { } web ? Results.Json(Site(http, site, web)) : NotFound("Site " + siteRef));

@@ -30,7 +30,7 @@ public static partial class SharePointRestRoutes
     /// Handles GET "{web}/_api/web/..." ahead of the routes: the /_api part can follow any web's
     /// path, which a route template cannot express.
     /// </summary>
-    public static void Map(WebApplication app, SiteData site)
+    internal static void Map(WebApplication app, SiteData site)
     {
         app.Use(async (http, next) =>
         {

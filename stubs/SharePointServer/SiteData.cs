@@ -1,13 +1,14 @@
 // Stand-in, not a SharePoint server: the data model of the one demo site that the SharePoint
 // stand-in serves (read from site.json). The CSOM replacement gets this whole model as JSON from
-// ProcessQuery; the Graph and /_api routes read the same objects.
+// ProcessQuery; the Graph and /_api routes read the same objects. This one file is compiled into
+// both stubs/SharePointServer and stubs/SharePointClient, so its types are internal.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Portal.SharePoint.Migrate.Stubs.SharePointServer;
 
 /// <summary>One site collection: its root web (with subwebs), users, groups and role definitions.</summary>
-public sealed class SiteData
+internal sealed class SiteData
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
@@ -42,14 +43,14 @@ public sealed class SiteData
 
     public ListData? FindList(Guid id) => AllWebs().SelectMany(web => web.Lists).FirstOrDefault(list => list.Id == id);
 
-    public WebData? WebOfList(Guid listId) => AllWebs().FirstOrDefault(web => web.Lists.Any(list => list.Id == listId));
-
     /// <summary>The parent of a web, or null for the root web.</summary>
     public WebData? ParentOf(WebData web) => AllWebs().FirstOrDefault(parent => parent.Webs.Contains(web));
 
+    public UserData? FindUser(int id) => Users.FirstOrDefault(user => user.Id == id);
+
     /// <summary>A user or a SharePoint group by principal id.</summary>
     public (UserData? User, GroupData? Group) FindPrincipal(int id)
-        => (Users.FirstOrDefault(user => user.Id == id), Groups.FirstOrDefault(group => group.Id == id));
+        => (FindUser(id), Groups.FirstOrDefault(group => group.Id == id));
 
     /// <summary>
     /// The bytes stored under a server-relative URL: a file's current version, an earlier version
@@ -82,7 +83,7 @@ public sealed class SiteData
     private static bool Same(string left, string right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
 }
 
-public sealed class UserData
+internal sealed class UserData
 {
     public int Id { get; set; }
     /// <summary>Claims login, e.g. "i:0#.w|demo\ivanov".</summary>
@@ -92,7 +93,7 @@ public sealed class UserData
     public int PrincipalType { get; set; } = 1;
 }
 
-public sealed class GroupData
+internal sealed class GroupData
 {
     public int Id { get; set; }
     public required string Title { get; set; }
@@ -101,7 +102,7 @@ public sealed class GroupData
     public List<int> MemberIds { get; set; } = [];
 }
 
-public sealed class RoleDefinitionData
+internal sealed class RoleDefinitionData
 {
     public int Id { get; set; }
     public required string Name { get; set; }
@@ -109,13 +110,13 @@ public sealed class RoleDefinitionData
     public int RoleTypeKind { get; set; }
 }
 
-public sealed class RoleAssignmentData
+internal sealed class RoleAssignmentData
 {
     public int PrincipalId { get; set; }
     public List<int> RoleDefinitionIds { get; set; } = [];
 }
 
-public sealed class WebData
+internal sealed class WebData
 {
     public Guid Id { get; set; }
     public required string Title { get; set; }
@@ -130,7 +131,7 @@ public sealed class WebData
     public List<WebData> Webs { get; set; } = [];
 }
 
-public sealed class ListData
+internal sealed class ListData
 {
     public Guid Id { get; set; }
     public required string Title { get; set; }
@@ -148,7 +149,7 @@ public sealed class ListData
     public Guid RootFolderId { get; set; }
 }
 
-public sealed class FieldData
+internal sealed class FieldData
 {
     public Guid Id { get; set; }
     public required string InternalName { get; set; }
@@ -158,7 +159,6 @@ public sealed class FieldData
     public bool Required { get; set; }
     public bool Hidden { get; set; }
     public bool ReadOnly { get; set; }
-    public string? DefaultValue { get; set; }
     public List<string>? Choices { get; set; }
     public bool RichText { get; set; }
     /// <summary>Lookup target list and the target column shown as the lookup value.</summary>
@@ -172,7 +172,7 @@ public sealed class FieldData
     public string? DisplayFormat { get; set; }
 }
 
-public sealed class ViewData
+internal sealed class ViewData
 {
     public Guid Id { get; set; }
     public required string Title { get; set; }
@@ -191,7 +191,7 @@ public sealed class ViewData
 /// current); Name is its leaf name and Folder its parent folder path below the root folder ("" at
 /// the top, "A/B" deeper).
 /// </summary>
-public sealed class ItemData
+internal sealed class ItemData
 {
     public int Id { get; set; }
     public Guid UniqueId { get; set; }
@@ -218,7 +218,7 @@ public sealed class ItemData
     public string ServerRelativeUrl(ListData list) => $"{list.RootFolderUrl}/{LeafPath}";
 }
 
-public sealed class AttachmentData
+internal sealed class AttachmentData
 {
     public required string FileName { get; set; }
     public string Content { get; set; } = "";
@@ -226,7 +226,7 @@ public sealed class AttachmentData
     public string ServerRelativeUrl(ListData list, ItemData item) => $"{list.RootFolderUrl}/Attachments/{item.Id}/{FileName}";
 }
 
-public sealed class VersionData
+internal sealed class VersionData
 {
     /// <summary>SharePoint-style version id: 512 per major version (512 = 1.0, 513 = 1.1, 1024 = 2.0).</summary>
     public int Id { get; set; }
