@@ -47,9 +47,6 @@ public static class GraphRoutes
             return Results.Json(new { value = web.Lists.Select(list => List(http, site, list, withColumns)) });
         });
 
-        app.MapGet("/v1.0/sites/{siteRef}/lists/{listId}", (HttpContext http, string siteRef, string listId) =>
-            FindList(site, siteRef, listId) is { } list ? Results.Json(List(http, site, list, false)) : NotFound("List " + listId));
-
         app.MapGet("/v1.0/sites/{siteRef}/lists/{listId}/drive", (HttpContext http, string siteRef, string listId) =>
             FindList(site, siteRef, listId) is { BaseTemplate: 101 } list ? Results.Json(Drive(http, list)) : NotFound("Drive of list " + listId));
 
@@ -72,18 +69,6 @@ public static class GraphRoutes
             FindWeb(site, siteRef) is { } web
                 ? Results.Json(new { value = SitePermissions(site, web) })
                 : NotFound("Site " + siteRef));
-
-        app.MapGet("/v1.0/drives/{driveId}", (HttpContext http, string driveId) =>
-            FindDrive(site, driveId) is { } list ? Results.Json(Drive(http, list)) : NotFound("Drive " + driveId));
-
-        app.MapGet("/v1.0/drives/{driveId}/items/{itemId}", (HttpContext http, string driveId, string itemId) =>
-        {
-            if (FindDrive(site, driveId) is not { } list)
-                return NotFound("Drive " + driveId);
-            if (itemId == "root")
-                return Results.Json(RootItem(http, list));
-            return FindItem(list, itemId) is { } item ? Results.Json(DriveItem(http, site, list, item)) : NotFound("Item " + itemId);
-        });
 
         app.MapGet("/v1.0/drives/{driveId}/items/{itemId}/children", (HttpContext http, string driveId, string itemId) =>
         {
@@ -157,20 +142,23 @@ public static class GraphRoutes
     private static ItemData? FindItem(ListData list, string itemId)
         => Guid.TryParse(itemId, out var id) ? list.Items.FirstOrDefault(item => item.UniqueId == id) : null;
 
-    /// <summary>One page of a collection: $top (capped at PageSize) from the offset in $skiptoken.</summary>
-    private static IResult Page<T>(HttpContext http, IReadOnlyList<T> all, Func<T, object> map)
+    /// <summary>
+    /// One page of a collection: $top (capped at PageSize) from the offset in $skiptoken, and the
+    /// link to the next page under nextLinkName ("odata.nextLink" in the /_api nometadata shape).
+    /// </summary>
+    internal static IResult Page<T>(HttpContext http, IReadOnlyList<T> all, Func<T, object> map, string nextLinkName = "@odata.nextLink")
     {
         var query = http.Request.Query;
         var top = int.TryParse(query["$top"], out var asked) && asked > 0 ? Math.Min(asked, PageSize) : PageSize;
         var skip = int.TryParse(query["$skiptoken"], out var offset) ? offset : 0;
         var body = new Dictionary<string, object?> { ["value"] = all.Skip(skip).Take(top).Select(map).ToList() };
         if (skip + top < all.Count)
-            body["@odata.nextLink"] = NextLink(http, skip + top);
+            body[nextLinkName] = NextLink(http, skip + top);
         return Results.Json(body);
     }
 
     /// <summary>This request's absolute URL with $skiptoken set to the next offset.</summary>
-    public static string NextLink(HttpContext http, int offset)
+    private static string NextLink(HttpContext http, int offset)
     {
         var pairs = http.Request.Query
             .Where(pair => pair.Key != "$skiptoken")
@@ -347,15 +335,6 @@ public static class GraphRoutes
         var column = field.LookupField ?? "Title";
         return item.Fields.TryGetValue(column, out var value) ? value.ToString() : item.Id.ToString();
     }
-
-    private static object RootItem(HttpContext http, ListData list) => new
-    {
-        id = list.RootFolderId.ToString(),
-        name = "root",
-        webUrl = AbsoluteUrl(http, list.RootFolderUrl),
-        folder = new { childCount = list.Items.Count(item => item.Name != null && item.Folder == "") },
-        root = new { },
-    };
 
     private static object DriveItem(HttpContext http, SiteData site, ListData list, ItemData item)
     {

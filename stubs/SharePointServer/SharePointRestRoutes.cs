@@ -11,9 +11,6 @@ namespace Portal.SharePoint.Migrate.Stubs.SharePointServer;
 
 public static partial class SharePointRestRoutes
 {
-    /// <summary>Largest page of list items, so the next link is really followed.</summary>
-    public const int PageSize = 2;
-
     [GeneratedRegex(@"^/lists\(guid'(?<list>[^']+)'\)(?<rest>/.*)?$", RegexOptions.IgnoreCase)]
     private static partial Regex ListPath();
 
@@ -96,7 +93,14 @@ public static partial class SharePointRestRoutes
         if (listRest.Equals("/RoleAssignments", StringComparison.OrdinalIgnoreCase))
             return Results.Json(new Dictionary<string, object?> { ["value"] = RoleAssignments(site, list.RoleAssignments ?? []) });
         if (listRest.Equals("/items", StringComparison.OrdinalIgnoreCase))
-            return ItemsPage(http, list);
+            return GraphRoutes.Page(http, list.Items, item => new Dictionary<string, object?>
+            {
+                ["Id"] = item.Id,
+                ["ID"] = item.Id,
+                ["FileRef"] = list.BaseTemplate == 101 ? item.ServerRelativeUrl(list) : $"{list.RootFolderUrl}/{item.Id}_.000",
+                ["FileSystemObjectType"] = item.IsFolder ? 1 : 0,
+                ["HasUniqueRoleAssignments"] = item.RoleAssignments != null,
+            }, "odata.nextLink");
 
         if (ItemPath().Match(listRest) is not { Success: true } itemMatch
             || list.Items.FirstOrDefault(candidate => candidate.Id == int.Parse(itemMatch.Groups["item"].Value)) is not { } item)
@@ -114,28 +118,6 @@ public static partial class SharePointRestRoutes
                 }).ToList()
             })
             : Results.Json(new Dictionary<string, object?> { ["value"] = RoleAssignments(site, item.RoleAssignments ?? []) });
-    }
-
-    /// <summary>Id, FileRef, FileSystemObjectType and HasUniqueRoleAssignments, a page at a time.</summary>
-    private static IResult ItemsPage(HttpContext http, ListData list)
-    {
-        var query = http.Request.Query;
-        var top = int.TryParse(query["$top"], out var asked) && asked > 0 ? Math.Min(asked, PageSize) : PageSize;
-        var skip = int.TryParse(query["$skiptoken"], out var offset) ? offset : 0;
-        var body = new Dictionary<string, object?>
-        {
-            ["value"] = list.Items.Skip(skip).Take(top).Select(item => new Dictionary<string, object?>
-            {
-                ["Id"] = item.Id,
-                ["ID"] = item.Id,
-                ["FileRef"] = list.BaseTemplate == 101 ? item.ServerRelativeUrl(list) : $"{list.RootFolderUrl}/{item.Id}_.000",
-                ["FileSystemObjectType"] = item.IsFolder ? 1 : 0,
-                ["HasUniqueRoleAssignments"] = item.RoleAssignments != null,
-            }).ToList()
-        };
-        if (skip + top < list.Items.Count)
-            body["odata.nextLink"] = GraphRoutes.NextLink(http, skip + top);
-        return Results.Json(body);
     }
 
     private static List<Dictionary<string, object?>> RoleAssignments(SiteData site, List<RoleAssignmentData> assignments)
