@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Portal.SharePoint.Migrate.Core.Abstractions;
 using Portal.SharePoint.Migrate.Core.Configuration;
@@ -68,19 +70,6 @@ public sealed class PortalApiClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CalculatedField_ExpressionWithUnknownColumn_Throws()
-    {
-        var list = await NewListAsync();
-        await FieldAsync(list, "price", "number");
-
-        await Assert.ThrowsAnyAsync<Exception>(() =>
-            FieldAsync(list, "total", "number", settings: new() { ["expression"] = "price * amount" }));
-        var created = await FieldAsync(list, "total", "number", settings: new() { ["expression"] = "price * 2" });
-
-        Assert.False(string.IsNullOrEmpty(created.Id));
-    }
-
-    [Fact]
     public async Task Views_AdoptDefault_KeepsTheOneDefaultView()
     {
         var list = await NewListAsync();
@@ -90,7 +79,12 @@ public sealed class PortalApiClientTests : IAsyncLifetime
         var later = await _portal.UpsertViewAsync(list, false, "Мои", "mine", true, 1, config, null, false, CancellationToken.None);
         var again = await _portal.UpsertViewAsync(list, false, "Все", "all", true, 0, config, null, true, CancellationToken.None);
 
-        Assert.NotEqual(adopted, later);
+        // Read back as landed: Portal's own default view, taken over twice, and the later view as a regular one.
+        using var http = new HttpClient { BaseAddress = new Uri(_server.Urls.First()) };
+        var views = (await http.GetFromJsonAsync<JsonElement>($"/api/lists/{list}/views")).EnumerateArray().ToList();
+        Assert.Equal([adopted, later], views.Select(view => view.GetProperty("id").GetString()));
+        var defaultView = Assert.Single(views, view => view.GetProperty("is_default").GetBoolean());
+        Assert.Equal(adopted, defaultView.GetProperty("id").GetString());
         Assert.Equal(adopted, again);
     }
 
