@@ -57,13 +57,33 @@ public sealed class MigrationStateStoreTests : IDisposable
     public async Task SecondStoreReadsTheFileWhileTheFirstWritesConcurrently()
     {
         await using var run = await MigrationStateStore.OpenAsync(_path);
-        await Task.WhenAll(Enumerable.Range(0, 50).Select(i => run.SaveMappingAsync("file", $"f{i}", "file", $"p{i}")));
-
         await using var status = await MigrationStateStore.OpenAsync(_path);
-        await run.SetCheckpointAsync(MigrationPhase.Files, "running", 0);
+        var reading = new TaskCompletionSource();
+        var counts = new List<int>();
 
+        // Writes through one store while the other reads the same file; SQLITE_BUSY would fail a task.
+        var writes = Task.Run(async () =>
+        {
+            await reading.Task;
+            for (var i = 0; i < 100; i++)
+                await run.SaveMappingAsync("file", $"f{i}", "file", $"p{i}");
+            await run.SetCheckpointAsync(MigrationPhase.Files, "running", 0);
+        });
+        var reads = Task.Run(async () =>
+        {
+            do
+            {
+                counts.Add((await status.GetStatusSummaryAsync()).MappedObjects);
+                reading.TrySetResult();
+            }
+            while (!writes.IsCompleted);
+        });
+        await Task.WhenAll(writes, reads);
+
+        Assert.Equal(counts.Order(), counts);
+        Assert.Contains(counts, count => count is > 0 and < 100);
         var summary = await status.GetStatusSummaryAsync();
-        Assert.Equal(50, summary.MappedObjects);
+        Assert.Equal(100, summary.MappedObjects);
         Assert.Equal("running", Assert.Single(summary.Checkpoints).Status);
     }
 }
