@@ -1,6 +1,6 @@
 // Stand-in, not SharePoint: the few SharePoint REST (/_api/web/...) reads that the Graph source
-// makes (attachments, file bytes, unique-permission flags, list and item role assignments, site
-// group members), answered from the demo site in site.json in the odata=nometadata shape. Any
+// makes (attachments, file bytes, unique-permission flags, list views, list and item role
+// assignments, site group members), answered from the demo site in site.json in the odata=nometadata shape. Any
 // bearer token is accepted; a request without one gets 401.
 using System.Text;
 using System.Text.RegularExpressions;
@@ -92,6 +92,17 @@ public static partial class SharePointRestRoutes
             return Results.Json(new Dictionary<string, object?> { ["Id"] = list.Id, ["Title"] = list.Title, ["HasUniqueRoleAssignments"] = list.RoleAssignments != null });
         if (listRest.Equals("/RoleAssignments", StringComparison.OrdinalIgnoreCase))
             return Results.Json(new Dictionary<string, object?> { ["value"] = RoleAssignments(site, list.RoleAssignments ?? []) });
+        if (listRest.Equals("/views", StringComparison.OrdinalIgnoreCase))
+            return Results.Json(new Dictionary<string, object?>
+            {
+                ["value"] = list.Views.Select(view => new Dictionary<string, object?>
+                {
+                    ["Id"] = view.Id, ["Title"] = view.Title, ["DefaultView"] = view.DefaultView, ["Hidden"] = view.Hidden,
+                    ["PersonalView"] = view.PersonalView, ["ViewType"] = view.ViewType, ["ServerRelativeUrl"] = view.ServerRelativeUrl,
+                    ["RowLimit"] = view.RowLimit, ["ViewQuery"] = view.ViewQuery,
+                    ["ViewFields"] = new Dictionary<string, object?> { ["Items"] = view.ViewFields },
+                }).ToList()
+            });
         if (listRest.Equals("/items", StringComparison.OrdinalIgnoreCase))
             return GraphRoutes.Page(http, list.Items, item => new Dictionary<string, object?>
             {
