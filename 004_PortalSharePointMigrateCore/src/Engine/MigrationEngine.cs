@@ -346,10 +346,7 @@ public sealed class MigrationEngine
         string? parent;
         try
         {
-            // A configured ParentNodeId takes precedence over the root node lookup.
-            parent = string.IsNullOrWhiteSpace(_config.Target.ParentNodeId)
-                ? await _portal.FindPortalRootNodeIdAsync(cancellationToken)
-                : _config.Target.ParentNodeId;
+            parent = await RootParentNodeIdAsync(cancellationToken);
         }
         catch (Exception ex)
         {
@@ -392,6 +389,15 @@ public sealed class MigrationEngine
             }
         }
     }
+
+    /// <summary>
+    /// The node that top-level webs go under. A configured ParentNodeId takes precedence over the
+    /// root node lookup.
+    /// </summary>
+    private async Task<string?> RootParentNodeIdAsync(CancellationToken cancellationToken)
+        => string.IsNullOrWhiteSpace(_config.Target.ParentNodeId)
+            ? await _portal.FindPortalRootNodeIdAsync(cancellationToken)
+            : _config.Target.ParentNodeId;
 
     /// <summary>
     /// Makes the copied HTML columns rich text in Portal, matching formatted text in SharePoint.
@@ -545,11 +551,8 @@ public sealed class MigrationEngine
             webs.Select(web => SharePointId.Normalize(web.Id)),
             StringComparer.OrdinalIgnoreCase);
 
-        // Top-level webs go under the configured ParentNodeId or, when it is blank, under the
-        // Portal's root node, as PlaceMappedNodesAsync places them.
-        var rootParent = string.IsNullOrWhiteSpace(_config.Target.ParentNodeId)
-            ? await _portal.FindPortalRootNodeIdAsync(cancellationToken)
-            : _config.Target.ParentNodeId;
+        // Top-level webs go under the same node that PlaceMappedNodesAsync places them in.
+        var rootParent = await RootParentNodeIdAsync(cancellationToken);
 
         var pending = webs.ToList();
         // Each pass creates the webs whose in-scope parent already has a node and defers the rest,
