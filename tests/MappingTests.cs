@@ -15,6 +15,31 @@ public sealed class MappingTests
     }
 
     [Fact]
+    public void Formula_TextDateFormats_KeepTwelveHourClockAndOneLetterTokens()
+    {
+        var columns = new Dictionary<string, string> { ["Срок"] = "due" };
+
+        Assert.True(SharePointFormulaTranslator.TryTranslate("=TEXT([Срок],\"h:mm AM/PM\")", columns, out var time));
+        Assert.True(SharePointFormulaTranslator.TryTranslate("=TEXT([Срок],\"d\")", columns, out var day));
+
+        Assert.Equal("format(due, \"h:mm tt\")", time);
+        Assert.Equal("format(due, \"%d\")", day);
+    }
+
+    [Fact]
+    public void LookupOrder_ListOutsideACycle_ComesAfterItsTargetAndIsNotCalledCyclic()
+    {
+        // «Заявки» looks up «Отделы», which is in a cycle with «Сотрудники».
+        LookupListRef[] lists = [new("a", "Заявки", ""), new("b", "Отделы", ""), new("c", "Сотрудники", "")];
+        LookupEdge[] edges = [new("a", "b", "Отдел"), new("b", "c", "Руководитель"), new("c", "b", "Отдел")];
+
+        var result = LookupDependencyOrder.Sort(lists, edges);
+
+        Assert.Equal(["b", "a", "c"], result.Order);
+        Assert.Contains("Список «Заявки», колонка «Отдел», ссылается на «Отделы». Сначала переносится «Отделы».", result.Notes);
+    }
+
+    [Fact]
     public void Lookup_ToARowNotCopied_StaysEmptyRatherThanTakingAnotherListsRow()
     {
         var field = new SpField

@@ -105,8 +105,8 @@ namespace Portal.SharePoint.Migrate.Core.Mapping
 
                 if (ready.Count == 0)
                 {
-                    // Break a cycle at the earliest remaining list: its lookups to other remaining lists are filled later.
-                    string cycleStart = remaining.OrderBy(id => index[id]).First();
+                    // Break a cycle at the earliest remaining list that lies on one: its lookups to other remaining lists are filled later.
+                    string cycleStart = remaining.OrderBy(id => index[id]).First(id => ReachesItself(id, dependsOn, remaining));
                     foreach (string target in dependsOn[cycleStart].ToList())
                     {
                         if (remaining.Contains(target))
@@ -185,6 +185,34 @@ namespace Portal.SharePoint.Migrate.Core.Mapping
             notes.AddRange(missingNotes);
 
             return new LookupOrderResult { Order = order, Notes = notes };
+        }
+
+        /// <summary>
+        /// True when the list's lookups, followed through lists still remaining, lead back to it.
+        /// Every remaining list waits on another, so at least one of them does.
+        /// </summary>
+        private static bool ReachesItself(string start, Dictionary<string, HashSet<string>> dependsOn, HashSet<string> remaining)
+        {
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var pending = new Stack<string>(dependsOn[start]);
+            while (pending.Count > 0)
+            {
+                string id = pending.Pop();
+                if (string.Equals(id, start, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+
+                if (remaining.Contains(id) && seen.Add(id))
+                {
+                    foreach (string next in dependsOn[id])
+                    {
+                        pending.Push(next);
+                    }
+                }
+            }
+
+            return false;
         }
 
         private static string PairKey(string left, string right)

@@ -958,6 +958,7 @@ public static class SharePointFormulaTranslator
             // AM/PM is replaced first so that its 'M' is not taken as a month token. The resulting
             // "tt" passes through unchanged.
             var text = excel.Replace("AM/PM", "tt", StringComparison.OrdinalIgnoreCase);
+            var twelveHour = excel.Contains("AM/PM", StringComparison.OrdinalIgnoreCase);
             for (var i = 0; i < text.Length; i++)
             {
                 var c = text[i];
@@ -980,8 +981,8 @@ public static class SharePointFormulaTranslator
                 if (c is 'H' or 'h')
                 {
                     var n = Run(text, i, 'h', 'H');
-                    // Hours always become 24-hour 'H', even when an AM/PM marker is present.
-                    sb.Append('H', n);
+                    // With an AM/PM marker hours are 12-hour 'h', as in Excel; otherwise 24-hour 'H'.
+                    sb.Append(twelveHour ? 'h' : 'H', n);
                     i += n - 1;
                     continue;
                 }
@@ -1009,7 +1010,9 @@ public static class SharePointFormulaTranslator
                 sb.Append(c);
             }
 
-            return sb.ToString();
+            // One letter alone is a .NET standard format ("d" is the short date); '%' makes it the
+            // custom token, as in Excel, where "d" is the day number.
+            return sb.Length == 1 ? "%" + sb : sb.ToString();
         }
 
         private static int Run(string text, int index, char a, char b)

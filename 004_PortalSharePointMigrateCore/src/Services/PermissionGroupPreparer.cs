@@ -104,7 +104,7 @@ public sealed class GroupMigrationReport
         if (UnresolvedUsers.Count > 0)
         {
             lines.Add("На Portal не найдены пользователи, права на них не назначены:");
-            foreach (var name in Take(UnresolvedUsers, 30))
+            foreach (var name in UnresolvedUsers.Take(30))
                 lines.Add("- " + name);
             if (UnresolvedUsers.Count > 30)
                 lines.Add($"- и ещё {UnresolvedUsers.Count - 30}");
@@ -253,7 +253,7 @@ public sealed class PermissionGroupPreparer
             // A read failure does not undo the group creation.
             members = await ReadMembersAsync(permission, name, listMembers, cancellationToken);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Если состав недоступен, группа остаётся пустой, а ошибка попадает в отчёт.
             members = [];
