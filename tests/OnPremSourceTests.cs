@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Portal.SharePoint.Migrate.Core.Configuration;
 using Portal.SharePoint.Migrate.Core.Mapping;
@@ -30,10 +31,10 @@ public sealed class SharePointStandInFixture : IAsyncLifetime
 
 public sealed class OnPremSourceTests(SharePointStandInFixture server) : IClassFixture<SharePointStandInFixture>
 {
-    private OnPremSharePointSource Source() => new(new SourceConfig
+    private OnPremSharePointSource Source(string? siteUrl = null) => new(new SourceConfig
     {
         Type = "onprem",
-        SiteUrl = server.SiteUrl,
+        SiteUrl = siteUrl ?? server.SiteUrl,
         Username = "DEMO\\admin",
         Password = "any"
     });
@@ -134,6 +135,26 @@ public sealed class OnPremSourceTests(SharePointStandInFixture server) : IClassF
         var contracts = folders.Single(folder => folder.Name == "Договоры");
         Assert.Equal(contracts.Id, folders.Single(folder => folder.Name == "2024").ParentId);
         Assert.Equal(contracts.Id, files.Single(file => file.Name == "Договор-001.txt").ParentId);
+    }
+
+    [Fact]
+    public async Task FilesLeaveOutTheLibrarysFormsFolder()
+    {
+        // The demo site with the library's "Forms" folder and a form page in it, as on a server.
+        var site = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "site.json")))!;
+        var items = site["rootWeb"]!["lists"]!.AsArray().Single(list => (string?)list!["title"] == "Документы")!["items"]!.AsArray();
+        items.Add(new JsonObject { ["id"] = 90, ["uniqueId"] = Guid.NewGuid(), ["name"] = "Forms", ["isFolder"] = true });
+        items.Add(new JsonObject { ["id"] = 91, ["uniqueId"] = Guid.NewGuid(), ["name"] = "AllItems.aspx", ["folder"] = "Forms", ["versions"] = new JsonArray(new JsonObject { ["id"] = 512, ["label"] = "1.0" }) });
+        var dataFile = Path.GetTempFileName();
+        await File.WriteAllTextAsync(dataFile, site.ToJsonString());
+        await using var app = SharePointServerApp.Build(["http://127.0.0.1:0"], dataFile);
+        await app.StartAsync();
+        await using var source = Source(app.Urls.First() + "/sites/demo");
+        var library = (await All(source.EnumerateListsAsync((await source.GetRootWebAsync()).Id))).Single(list => list.IsDocumentLibrary);
+
+        var files = await All(source.EnumerateFilesAsync(library.Id));
+
+        Assert.Equal(["Устав.txt", "Договор-001.txt", "Договор-002.txt", "Отчёт-Q1.txt"], files.Select(file => file.Name));
     }
 
     [Fact]

@@ -30,13 +30,12 @@ internal static class OnPremLegacyPermissionTokens
     }
 
     /// <summary>
-    /// True when the rights reach no further than the scope itself (Limited Access: passing
-    /// through to an object below); such rights grant nothing on the object, so no permission is
-    /// written for them.
+    /// The level the rights grant on the object itself. Limited Access grants none (it only passes
+    /// a principal through to an object below), so no permission is written for it.
     /// </summary>
     public static bool TryMapLegacyRightsToScope(string rights, out string scope)
     {
-        scope = rights == LimitedAccess ? "traverse" : string.Empty;
+        scope = rights == LimitedAccess ? string.Empty : rights;
         return scope.Length > 0;
     }
 }

@@ -346,8 +346,8 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
 
     private Web ResolveWeb(string webId)
     {
-        // Throws unless the context has already been created by an earlier call.
-        _ = _context ?? throw new InvalidOperationException("Context not initialized.");
+        // Creates the context when no earlier call has.
+        _ = Context;
         var normalized = SharePointId.Normalize(webId);
         // Webs are cached under their normalised id and compared ignoring case.
         if (_webCache.TryGetValue(normalized, out var cached))
@@ -531,7 +531,10 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         var choices = new Dictionary<Guid, FieldChoice>();
         var multiChoices = new Dictionary<Guid, FieldMultiChoice>();
         var notes = new Dictionary<Guid, FieldMultiLineText>();
-        foreach (var field in ResolveList(listId).Fields)
+        // The list alone is loaded by ResolveList; its fields take one more round trip.
+        var fields = ResolveList(listId).Fields;
+        Context.Load(fields); Query();
+        foreach (var field in fields)
         {
             switch (field.FieldTypeKind)
             {
@@ -556,7 +559,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             }
         }
 
-        foreach (Field field in ResolveList(listId).Fields)
+        foreach (Field field in fields)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var map = BuildFieldSettings(
@@ -608,7 +611,8 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
                 ServerRelativeUrl = file.ServerRelativeUrl
             };
         }
-        foreach (Folder child in folder.Folders)
+        // As in the folder walk, the "Forms" folder (the library's form pages) is skipped with its subtree.
+        foreach (Folder child in folder.Folders.Where(item => item.Name != "Forms"))
             await foreach (var nested in EnumerateFileItemsAsync(child, listId, cancellationToken))
                 yield return nested;
     }
@@ -824,7 +828,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             if (!OnPremLegacyPermissionTokens.TryRoleToLegacyRights(strongest.Name, out var rightsValue))
                 continue;
             var loginName = assignment.Member?.LoginName;
-            if (OnPremLegacyPermissionTokens.TryMapLegacyRightsToScope(rightsValue, out _))
+            if (!OnPremLegacyPermissionTokens.TryMapLegacyRightsToScope(rightsValue, out _))
                 continue;
             var kind = !string.IsNullOrWhiteSpace(loginName) && loginName.Contains('|')
                 ? SpPrincipalKind.User
