@@ -668,7 +668,9 @@ public sealed partial class MigrationJobService
     private void ConfigureSessionLogging(MigrationSession session)
     {
         // This replaces the global logger, and the engine receives Log.Logger, so its output goes
-        // to this job's own log file.
+        // to this job's own log file. The logger replaced is disposed, so the previous job's log
+        // file is closed.
+        var previous = Log.Logger;
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.Sink(_logs)
@@ -680,5 +682,6 @@ public sealed partial class MigrationJobService
                 fileSizeLimitBytes: 1024 * 1024 * 1024,
                 retainedFileCountLimit: 31)
             .CreateLogger();
+        (previous as IDisposable)?.Dispose();
     }
 }
