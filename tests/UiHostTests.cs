@@ -7,6 +7,7 @@ using Portal.SharePoint.Migrate.Core.State;
 using Portal.SharePoint.Migrate.Stubs.PortalServer;
 using Portal.SharePoint.Migrate.Stubs.SharePointServer;
 using Portal.SharePoint.Migrate.Ui;
+using Serilog;
 
 namespace Portal.SharePoint.Migrate.Tests;
 
@@ -241,6 +242,27 @@ public sealed class UiHostTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
         Assert.Equal("Операция отменена.", await ErrorOf(response));
         Assert.False((await StatusAsync(client, id)).GetProperty("isRunning").GetBoolean());
+    }
+
+    [Fact]
+    public async Task DeletingAJobThatRanBeforeLeavesTheRunningJobsLogWhole()
+    {
+        var (client, id) = await StartWithDemoJobAsync(null);
+        var created = await client.PostAsJsonAsync("/api/sessions", Job(_site, "p"));
+        var idle = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        (await client.PostAsync($"/api/sessions/{idle}/plan", null)).EnsureSuccessStatusCode();
+        // Held, so only disposal (not the garbage collector) can close the idle job's log.
+        var idleLogger = Log.Logger;
+        var run = client.PostAsync($"/api/sessions/{id}/run", null);
+        await WaitForGroupPromptAsync(client, id);
+
+        // The next run closed the idle job's log: nothing else holds it open.
+        File.Open(Directory.GetFiles(Path.Combine(_jobs, idle), "migration*.log").Single(), FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
+        GC.KeepAlive(idleLogger);
+        (await client.DeleteAsync($"/api/sessions/{idle}")).EnsureSuccessStatusCode();
+        await client.PostAsJsonAsync($"/api/sessions/{id}/group-decision", new { create = false });
+        (await run).EnsureSuccessStatusCode();
+        Assert.Contains("Permissions migration completed", File.ReadAllText(Directory.GetFiles(Path.Combine(_jobs, id), "migration*.log").Single()));
     }
 
     public Task InitializeAsync() => Task.CompletedTask;

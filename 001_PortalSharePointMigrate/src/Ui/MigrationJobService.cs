@@ -297,8 +297,21 @@ public sealed partial class MigrationJobService
         // Removed from the cache first, so a later GetSession must reload from disk and fails once
         // the folder is gone.
         _sessions.TryRemove(id, out _);
-        // Close file loggers and release the state file so the directory can be removed.
-        ReleaseJobFiles();
+        // Close file loggers and release the state file so the directory can be removed. While
+        // another job runs, its logger and state file are left open: this job's log was closed
+        // when that run replaced the logger, and its state file when its own run ended.
+        if (_runLock.Wait(0))
+        {
+            try
+            {
+                ReleaseJobFiles();
+            }
+            finally
+            {
+                _runLock.Release();
+            }
+        }
+
         DeleteJobDirectory(directory);
     }
 
