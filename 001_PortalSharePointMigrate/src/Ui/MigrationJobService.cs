@@ -535,13 +535,23 @@ public sealed partial class MigrationJobService
 
     public bool Cancel()
     {
-        if (_runCts is null)
+        // Read once: a run ending meanwhile clears the field and disposes the source, and then
+        // there is nothing left to cancel.
+        var runCts = _runCts;
+        if (runCts is null)
         {
             return false;
         }
 
-        _runCts.Cancel();
-        return true;
+        try
+        {
+            runCts.Cancel();
+            return true;
+        }
+        catch (ObjectDisposedException)
+        {
+            return false;
+        }
     }
 
     public bool ExposeStoredSecrets { get; set; }
