@@ -4,7 +4,8 @@ namespace Portal.SharePoint.Migrate.Ui;
 
 /// <summary>
 /// UI answer to the local-group question. It holds the engine's await until TryAnswer or
-/// CancelPending is called, and exposes the pending group names through Snapshot.
+/// CancelPending is called or the engine's token is cancelled, and exposes the pending group names
+/// through Snapshot.
 /// </summary>
 public sealed class GroupPromptGate : IMigrationGroupPrompt
 {
@@ -15,7 +16,7 @@ public sealed class GroupPromptGate : IMigrationGroupPrompt
 
     public IReadOnlyList<string>? PendingAdGroups { get; private set; }
 
-    public Task<bool> ConfirmCreateLocalGroupsAsync(
+    public async Task<bool> ConfirmCreateLocalGroupsAsync(
         IReadOnlyList<string> localGroupNames,
         IReadOnlyList<string> missingActiveDirectoryGroups,
         CancellationToken cancellationToken = default)
@@ -30,8 +31,10 @@ public sealed class GroupPromptGate : IMigrationGroupPrompt
             PendingAdGroups = missingActiveDirectoryGroups;
         }
 
-        cancellationToken.Register(() => wait.TrySetCanceled(cancellationToken));
-        return wait.Task;
+        // The token abandons the question as CancelPending does; the registration is dropped once
+        // the question is settled, so it does not outlive it on a long-lived token.
+        await using var registration = cancellationToken.Register(CancelPending);
+        return await wait.Task;
     }
 
     public (IReadOnlyList<string>? LocalGroups, IReadOnlyList<string>? AdGroups) Snapshot()
