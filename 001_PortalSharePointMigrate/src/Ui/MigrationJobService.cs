@@ -297,8 +297,21 @@ public sealed partial class MigrationJobService
         // Removed from the cache first, so a later GetSession must reload from disk and fails once
         // the folder is gone.
         _sessions.TryRemove(id, out _);
-        // Close file loggers and release the state file so the directory can be removed.
-        ReleaseJobFiles();
+        // Close file loggers and release the state file so the directory can be removed. While
+        // another job runs, its logger and state file are left open: this job's log was closed
+        // when that run replaced the logger, and its state file when its own run ended.
+        if (_runLock.Wait(0))
+        {
+            try
+            {
+                ReleaseJobFiles();
+            }
+            finally
+            {
+                _runLock.Release();
+            }
+        }
+
         DeleteJobDirectory(directory);
     }
 
@@ -522,13 +535,23 @@ public sealed partial class MigrationJobService
 
     public bool Cancel()
     {
-        if (_runCts is null)
+        // Read once: a run ending meanwhile clears the field and disposes the source, and then
+        // there is nothing left to cancel.
+        var runCts = _runCts;
+        if (runCts is null)
         {
             return false;
         }
 
-        _runCts.Cancel();
-        return true;
+        try
+        {
+            runCts.Cancel();
+            return true;
+        }
+        catch (ObjectDisposedException)
+        {
+            return false;
+        }
     }
 
     public bool ExposeStoredSecrets { get; set; }
@@ -668,7 +691,9 @@ public sealed partial class MigrationJobService
     private void ConfigureSessionLogging(MigrationSession session)
     {
         // This replaces the global logger, and the engine receives Log.Logger, so its output goes
-        // to this job's own log file.
+        // to this job's own log file. The logger replaced is disposed, so the previous job's log
+        // file is closed.
+        var previous = Log.Logger;
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.Sink(_logs)
@@ -680,5 +705,6 @@ public sealed partial class MigrationJobService
                 fileSizeLimitBytes: 1024 * 1024 * 1024,
                 retainedFileCountLimit: 31)
             .CreateLogger();
+        (previous as IDisposable)?.Dispose();
     }
 }
