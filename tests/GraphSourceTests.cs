@@ -46,6 +46,16 @@ public sealed class GraphSourceTests(SharePointStandInFixture server) : IClassFi
     }
 
     [Fact]
+    public async Task ListsFollowNextLinkAndTellTheLibraryByItsDrive()
+    {
+        await using var source = Source();
+
+        var lists = await All(source.EnumerateListsAsync((await source.GetRootWebAsync()).Id));
+
+        Assert.Equal(["Отделы:100", "Задачи:100", "Документы:101"], lists.Select(list => $"{list.Title}:{list.BaseTemplate}"));
+    }
+
+    [Fact]
     public async Task ListItemsFollowNextLinkAcrossPages()
     {
         await using var source = Source();

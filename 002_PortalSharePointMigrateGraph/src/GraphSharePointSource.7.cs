@@ -38,31 +38,38 @@ namespace Portal.SharePoint.Migrate.Graph
         public async IAsyncEnumerable<SpList> EnumerateListsAsync(string webId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             var response = await this._graph.Sites[webId].Lists.GetAsync(rc => rc.QueryParameters.Expand = ["columns"], cancellationToken);
-            if (response?.Value is null)
+            // Pages are followed through OdataNextLink; the loop ends on a page with no Value or no
+            // next link.
+            while (response?.Value is not null)
             {
-                yield break;
-            }
-
-            foreach (var item in response.Value)
-            {
-                // Both values are required to build an SpList, so such entries are skipped.
-                if (item.Id is null || item.DisplayName is null)
+                foreach (var item in response.Value)
                 {
-                    continue;
+                    // Both values are required to build an SpList, so such entries are skipped.
+                    if (item.Id is null || item.DisplayName is null)
+                    {
+                        continue;
+                    }
+
+                    // Records the owning site before yielding, so the entry exists even if the caller
+                    // stops after this list.
+                    this._listWebMap[item.Id] = webId;
+                    yield return new SpList
+                    {
+                        Id = item.Id,
+                        WebId = webId,
+                        Title = item.DisplayName,
+                        InternalName = item.Name ?? item.DisplayName,
+                        BaseTemplate = await this.IsDocumentLibraryAsync(webId, item.Id, cancellationToken) ? 101 : 100,
+                        Description = item.Description
+                    };
                 }
 
-                // Records the owning site before yielding, so the entry exists even if the caller
-                // stops after this list.
-                this._listWebMap[item.Id] = webId;
-                yield return new SpList
+                if (response.OdataNextLink is null)
                 {
-                    Id = item.Id,
-                    WebId = webId,
-                    Title = item.DisplayName,
-                    InternalName = item.Name ?? item.DisplayName,
-                    BaseTemplate = await this.IsDocumentLibraryAsync(webId, item.Id, cancellationToken) ? 101 : 100,
-                    Description = item.Description
-                };
+                    break;
+                }
+
+                response = await this._graph.Sites[webId].Lists.WithUrl(response.OdataNextLink).GetAsync(cancellationToken: cancellationToken);
             }
         }
     }

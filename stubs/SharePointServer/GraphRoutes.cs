@@ -44,7 +44,7 @@ public static class GraphRoutes
             if (FindWeb(site, siteRef) is not { } web)
                 return NotFound("Site " + siteRef);
             var withColumns = http.Request.Query["$expand"].ToString().Contains("columns", StringComparison.OrdinalIgnoreCase);
-            return Results.Json(new { value = web.Lists.Select(list => List(http, site, list, withColumns)) });
+            return Page(http, web.Lists, list => List(http, site, list, withColumns));
         });
 
         app.MapGet("/v1.0/sites/{siteRef}/lists/{listId}/drive", (HttpContext http, string siteRef, string listId) =>
