@@ -56,6 +56,19 @@ public sealed class GraphSourceTests(SharePointStandInFixture server) : IClassFi
     }
 
     [Fact]
+    public async Task ListsSurfaceACancelledDriveLookup()
+    {
+        await using var source = Source();
+        using var cancel = new CancellationTokenSource();
+        await using var lists = source.EnumerateListsAsync((await source.GetRootWebAsync()).Id, cancel.Token).GetAsyncEnumerator();
+        Assert.True(await lists.MoveNextAsync());
+
+        cancel.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () => await lists.MoveNextAsync());
+    }
+
+    [Fact]
     public async Task ListItemsFollowNextLinkAcrossPages()
     {
         await using var source = Source();

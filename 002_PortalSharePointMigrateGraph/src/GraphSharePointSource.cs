@@ -5,6 +5,7 @@ using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
+using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Kiota.Abstractions.Serialization;
 using Portal.SharePoint.Migrate.Core.Abstractions;
 using Portal.SharePoint.Migrate.Core.Configuration;
@@ -50,11 +51,11 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
     {
         try
         {
-            // Any failure while reading the drive, including cancellation, is reported as "not a
-            // document library".
+            // Only the 404 that Graph answers for the drive of a list that is not a document library
+            // means "not a document library"; any other failure, and cancellation, propagates.
             return await _graph.Sites[webId].Lists[listId].Drive.GetAsync(cancellationToken: cancellationToken) != null;
         }
-        catch
+        catch (ODataError error) when (error.ResponseStatusCode == 404)
         {
             return false;
         }
