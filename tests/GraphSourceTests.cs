@@ -1,7 +1,9 @@
+using System.Text.Json.Nodes;
 using Portal.SharePoint.Migrate.Core.Configuration;
 using Portal.SharePoint.Migrate.Core.Mapping;
 using Portal.SharePoint.Migrate.Core.Models;
 using Portal.SharePoint.Migrate.Graph;
+using Portal.SharePoint.Migrate.Stubs.SharePointServer;
 
 namespace Portal.SharePoint.Migrate.Tests;
 
@@ -15,14 +17,16 @@ public sealed class GraphSourceTests(SharePointStandInFixture server) : IClassFi
     private const string TasksListId = "115d0000-0000-4000-8000-000000000002";
     private const string DocumentsListId = "115d0000-0000-4000-8000-000000000003";
 
-    private GraphSharePointSource Source() => new(new SourceConfig
+    private GraphSharePointSource Source() => Source(server.SiteUrl);
+
+    private static GraphSharePointSource Source(string siteUrl) => new(new SourceConfig
     {
         Type = "graph",
-        SiteUrl = server.SiteUrl,
+        SiteUrl = siteUrl,
         TenantId = "demo",
         ClientId = "client",
         ClientSecret = "secret",
-        GraphBaseUrl = server.SiteUrl[..server.SiteUrl.IndexOf("/sites/", StringComparison.Ordinal)] + "/v1.0"
+        GraphBaseUrl = siteUrl[..siteUrl.IndexOf("/sites/", StringComparison.Ordinal)] + "/v1.0"
     });
 
     private static async Task<List<T>> All<T>(IAsyncEnumerable<T> items)
@@ -102,6 +106,24 @@ public sealed class GraphSourceTests(SharePointStandInFixture server) : IClassFi
         var dueDate = (await All(source.EnumerateFieldsAsync(TasksListId))).Single(field => field.InternalName == "DueDate");
 
         Assert.Equal("date", FieldTypeMapper.MapField(dueDate, 0)?.FieldType);
+    }
+
+    /// <summary>The demo site has no column without a facet, so a copy with «Код» as a currency column is served.</summary>
+    [Fact]
+    public async Task ColumnOfAnUncheckedTypeMapsToText()
+    {
+        var site = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "site.json")))!;
+        site["rootWeb"]!["lists"]![0]!["fields"]!.AsArray().Single(field => (string?)field!["internalName"] == "Code")!["typeAsString"] = "Currency";
+        var siteFile = Path.GetTempFileName();
+        await File.WriteAllTextAsync(siteFile, site.ToJsonString());
+        await using var app = SharePointServerApp.Build(["http://127.0.0.1:0"], siteFile);
+        File.Delete(siteFile);
+        await app.StartAsync();
+        await using var source = Source(app.Urls.First().TrimEnd('/') + "/sites/demo");
+
+        var code = (await All(source.EnumerateFieldsAsync(DepartmentsListId))).Single(field => field.InternalName == "Code");
+
+        Assert.Equal("text", FieldTypeMapper.MapField(code, 0)?.FieldType);
     }
 
     [Fact]

@@ -361,8 +361,8 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
 
     /// <summary>
     /// The facets are checked in a fixed order, so Calculated wins over any other facet that is
-    /// also set. If no facet matches, the column's name is returned instead of a type, or "Text"
-    /// when the name is null.
+    /// also set. A column with none of these facets, such as currency or managed metadata, maps to
+    /// "Text".
     /// </summary>
     private static string MapColumnType(ColumnDefinition column)
     {
@@ -386,7 +386,7 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
             return column.PersonOrGroup.AllowMultipleSelection.GetValueOrDefault() ? "UserMulti" : "User";
         if (column.HyperlinkOrPicture != null)
             return "URL";
-        return column.Name ?? "Text";
+        return "Text";
     }
 
     private static Dictionary<string, object> BuildColumnSettings(ColumnDefinition column)
