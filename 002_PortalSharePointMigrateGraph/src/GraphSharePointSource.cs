@@ -5,6 +5,7 @@ using Azure.Core;
 using Azure.Identity;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
+using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Kiota.Abstractions.Serialization;
 using Portal.SharePoint.Migrate.Core.Abstractions;
 using Portal.SharePoint.Migrate.Core.Configuration;
@@ -50,11 +51,11 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
     {
         try
         {
-            // Any failure while reading the drive, including cancellation, is reported as "not a
-            // document library".
+            // Only the 404 that Graph answers for the drive of a list that is not a document library
+            // means "not a document library"; any other failure, and cancellation, propagates.
             return await _graph.Sites[webId].Lists[listId].Drive.GetAsync(cancellationToken: cancellationToken) != null;
         }
-        catch
+        catch (ODataError error) when (error.ResponseStatusCode == 404)
         {
             return false;
         }
@@ -360,8 +361,8 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
 
     /// <summary>
     /// The facets are checked in a fixed order, so Calculated wins over any other facet that is
-    /// also set. If no facet matches, the column's name is returned instead of a type, or "Text"
-    /// when the name is null.
+    /// also set. A column with none of these facets, such as currency or managed metadata, maps to
+    /// "Text".
     /// </summary>
     private static string MapColumnType(ColumnDefinition column)
     {
@@ -385,7 +386,7 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
             return column.PersonOrGroup.AllowMultipleSelection.GetValueOrDefault() ? "UserMulti" : "User";
         if (column.HyperlinkOrPicture != null)
             return "URL";
-        return column.Name ?? "Text";
+        return "Text";
     }
 
     private static Dictionary<string, object> BuildColumnSettings(ColumnDefinition column)
