@@ -99,8 +99,9 @@ public sealed class CliJobTests(SharePointStandInFixture sharePoint) : IClassFix
 
     private static string Value(JsonElement row, string fieldId) => row.GetProperty("values").GetProperty(fieldId).ToString();
 
+    /// <summary>The row's attachment names in name order: they are uploaded concurrently.</summary>
     private static string Attachments(JsonElement row) =>
-        string.Join(" ", row.GetProperty("attachments").EnumerateArray().Select(a => a.GetProperty("file_name").GetString()));
+        string.Join(" ", row.GetProperty("attachments").EnumerateArray().Select(a => a.GetProperty("file_name").GetString()).Order(StringComparer.Ordinal));
 
     /// <summary>Both lists share item ids 1–3: each must land whole, with its own attachments, lookups and views.</summary>
     private async Task AssertSiteLandedAsync()

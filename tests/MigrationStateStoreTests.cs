@@ -59,14 +59,21 @@ public sealed class MigrationStateStoreTests : IDisposable
         await using var run = await MigrationStateStore.OpenAsync(_path);
         await using var status = await MigrationStateStore.OpenAsync(_path);
         var reading = new TaskCompletionSource();
+        var sawWrites = new TaskCompletionSource();
         var counts = new List<int>();
 
         // Writes through one store while the other reads the same file; SQLITE_BUSY would fail a task.
+        // Halfway the writer waits until a read has seen its rows, so one read falls between.
         var writes = Task.Run(async () =>
         {
             await reading.Task;
             for (var i = 0; i < 100; i++)
+            {
                 await run.SaveMappingAsync("file", $"f{i}", "file", $"p{i}");
+                if (i == 49)
+                    await sawWrites.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            }
+
             await run.SetCheckpointAsync(MigrationPhase.Files, "running", 0);
         });
         var reads = Task.Run(async () =>
@@ -75,6 +82,8 @@ public sealed class MigrationStateStoreTests : IDisposable
             {
                 counts.Add((await status.GetStatusSummaryAsync()).MappedObjects);
                 reading.TrySetResult();
+                if (counts[^1] > 0)
+                    sawWrites.TrySetResult();
             }
             while (!writes.IsCompleted);
         });

@@ -148,6 +148,7 @@ public sealed class OnPremSourceTests(SharePointStandInFixture server) : IClassF
         var dataFile = Path.GetTempFileName();
         await File.WriteAllTextAsync(dataFile, site.ToJsonString());
         await using var app = SharePointServerApp.Build(["http://127.0.0.1:0"], dataFile);
+        File.Delete(dataFile);
         await app.StartAsync();
         await using var source = Source(app.Urls.First() + "/sites/demo");
         var library = (await All(source.EnumerateListsAsync((await source.GetRootWebAsync()).Id))).Single(list => list.IsDocumentLibrary);
