@@ -1,9 +1,7 @@
-using System.Text.Json.Nodes;
 using Portal.SharePoint.Migrate.Core.Configuration;
 using Portal.SharePoint.Migrate.Core.Mapping;
 using Portal.SharePoint.Migrate.Core.Models;
 using Portal.SharePoint.Migrate.Graph;
-using Portal.SharePoint.Migrate.Stubs.SharePointServer;
 
 namespace Portal.SharePoint.Migrate.Tests;
 
@@ -112,13 +110,8 @@ public sealed class GraphSourceTests(SharePointStandInFixture server) : IClassFi
     [Fact]
     public async Task ColumnOfAnUncheckedTypeMapsToText()
     {
-        var site = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "site.json")))!;
-        site["rootWeb"]!["lists"]![0]!["fields"]!.AsArray().Single(field => (string?)field!["internalName"] == "Code")!["typeAsString"] = "Currency";
-        var siteFile = Path.GetTempFileName();
-        await File.WriteAllTextAsync(siteFile, site.ToJsonString());
-        await using var app = SharePointServerApp.Build(["http://127.0.0.1:0"], siteFile);
-        File.Delete(siteFile);
-        await app.StartAsync();
+        await using var app = await SharePointStandInFixture.StartOnCopyAsync(site =>
+            site["rootWeb"]!["lists"]![0]!["fields"]!.AsArray().Single(field => (string?)field!["internalName"] == "Code")!["typeAsString"] = "Currency");
         await using var source = Source(app.Urls.First().TrimEnd('/') + "/sites/demo");
 
         var code = (await All(source.EnumerateFieldsAsync(DepartmentsListId))).Single(field => field.InternalName == "Code");

@@ -27,6 +27,19 @@ public sealed class SharePointStandInFixture : IAsyncLifetime
         if (_app is not null)
             await _app.DisposeAsync();
     }
+
+    /// <summary>Starts another stand-in on a copy of site.json that edit changes; its site is at Urls[0] + "/sites/demo".</summary>
+    public static async Task<WebApplication> StartOnCopyAsync(Action<JsonNode> edit)
+    {
+        var site = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "site.json")))!;
+        edit(site);
+        var dataFile = Path.GetTempFileName();
+        await File.WriteAllTextAsync(dataFile, site.ToJsonString());
+        var app = SharePointServerApp.Build(["http://127.0.0.1:0"], dataFile);
+        File.Delete(dataFile);
+        await app.StartAsync();
+        return app;
+    }
 }
 
 public sealed class OnPremSourceTests(SharePointStandInFixture server) : IClassFixture<SharePointStandInFixture>
@@ -141,15 +154,12 @@ public sealed class OnPremSourceTests(SharePointStandInFixture server) : IClassF
     public async Task FilesLeaveOutTheLibrarysFormsFolder()
     {
         // The demo site with the library's "Forms" folder and a form page in it, as on a server.
-        var site = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "site.json")))!;
-        var items = site["rootWeb"]!["lists"]!.AsArray().Single(list => (string?)list!["title"] == "Документы")!["items"]!.AsArray();
-        items.Add(new JsonObject { ["id"] = 90, ["uniqueId"] = Guid.NewGuid(), ["name"] = "Forms", ["isFolder"] = true });
-        items.Add(new JsonObject { ["id"] = 91, ["uniqueId"] = Guid.NewGuid(), ["name"] = "AllItems.aspx", ["folder"] = "Forms", ["versions"] = new JsonArray(new JsonObject { ["id"] = 512, ["label"] = "1.0" }) });
-        var dataFile = Path.GetTempFileName();
-        await File.WriteAllTextAsync(dataFile, site.ToJsonString());
-        await using var app = SharePointServerApp.Build(["http://127.0.0.1:0"], dataFile);
-        File.Delete(dataFile);
-        await app.StartAsync();
+        await using var app = await SharePointStandInFixture.StartOnCopyAsync(site =>
+        {
+            var items = site["rootWeb"]!["lists"]!.AsArray().Single(list => (string?)list!["title"] == "Документы")!["items"]!.AsArray();
+            items.Add(new JsonObject { ["id"] = 90, ["uniqueId"] = Guid.NewGuid(), ["name"] = "Forms", ["isFolder"] = true });
+            items.Add(new JsonObject { ["id"] = 91, ["uniqueId"] = Guid.NewGuid(), ["name"] = "AllItems.aspx", ["folder"] = "Forms", ["versions"] = new JsonArray(new JsonObject { ["id"] = 512, ["label"] = "1.0" }) });
+        });
         await using var source = Source(app.Urls.First() + "/sites/demo");
         var library = (await All(source.EnumerateListsAsync((await source.GetRootWebAsync()).Id))).Single(list => list.IsDocumentLibrary);
 
