@@ -185,7 +185,7 @@ public sealed class OnPremSourceTests(SharePointStandInFixture server) : IClassF
 
         Assert.All(webPermissions, permission => Assert.Equal(SpPermissionResourceKind.Site, permission.ResourceKind));
         var owners = webPermissions.Single(permission => permission.PrincipalLogin == "Владельцы демо-сайта");
-        Assert.Equal(("group", SpPrincipalKind.SharePointGroup, "full"), (owners.PrincipalType, owners.GroupKind, owners.PermissionLevel));
+        Assert.Equal(("group", SpPrincipalKind.SharePointGroup, "full"), (owners.PrincipalType, owners.PrincipalKind, owners.PermissionLevel));
         var ivanov = listPermissions.Single(permission => permission.PrincipalLogin.EndsWith("ivanov"));
         Assert.Equal(("user", "edit"), (ivanov.PrincipalType, ivanov.PermissionLevel));
         Assert.DoesNotContain(listPermissions, permission => permission.PrincipalLogin.EndsWith("sidorov"));

@@ -25,17 +25,17 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         {
             // Login falls back from display name to id to the resource id, so it is never null.
             string login = u.DisplayName ?? u.Id ?? resourceId;
-            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "user", GroupKind = SpPrincipalKind.User,
+            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "user", PrincipalKind = SpPrincipalKind.User,
                 PrincipalLogin = login, PrincipalDisplayName = u.DisplayName, PermissionLevel = level };
         }
         if (identity?.SiteGroup is { } sg)
         {
-            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", GroupKind = SpPrincipalKind.SharePointGroup,
+            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", PrincipalKind = SpPrincipalKind.SharePointGroup,
                 PrincipalLogin = sg.DisplayName ?? sg.Id ?? resourceId, PrincipalDisplayName = sg.DisplayName, PermissionLevel = level };
         }
         if (identity?.Group is { } g)
         {
-            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", GroupKind = SpPrincipalKind.ActiveDirectoryGroup,
+            return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "group", PrincipalKind = SpPrincipalKind.ActiveDirectoryGroup,
                 PrincipalLogin = g.DisplayName ?? g.Id ?? resourceId, PrincipalDisplayName = g.DisplayName, PermissionLevel = level };
         }
         return null;

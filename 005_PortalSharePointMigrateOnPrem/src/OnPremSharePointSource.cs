@@ -839,7 +839,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
                 ResourceKind = resourceKind,
                 PrincipalLogin = loginName ?? assignment.PrincipalId.ToString(),
                 PrincipalType = kind == SpPrincipalKind.User ? "user" : "group",
-                GroupKind = kind,
+                PrincipalKind = kind,
                 PermissionLevel = rightsValue
             };
         }

@@ -168,13 +168,13 @@ public static class SharePointRoleAssignmentParser
     }
 
     var kind = KindOf(member);
-    // Both group kinds share the "group" principal type; GroupKind keeps them apart.
+    // Both group kinds share the "group" principal type; PrincipalKind keeps them apart.
     return new SpPermission
     {
       ResourceKind = SpPermissionResourceKind.List,
       ResourceId = listId,
       PrincipalType = kind == SpPrincipalKind.User ? "user" : "group",
-      GroupKind = kind,
+      PrincipalKind = kind,
       PrincipalLogin = login,
       PrincipalEmail = ReadString(member, "Email"),
       PrincipalDisplayName = ReadString(member, "Title") ?? login,

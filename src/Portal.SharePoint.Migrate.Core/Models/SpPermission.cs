@@ -12,7 +12,7 @@ public sealed class SpPermission
     /// user.
     /// </summary>
     public required string PrincipalType { get; init; }
-    public SpPrincipalKind GroupKind { get; init; }
+    public SpPrincipalKind PrincipalKind { get; init; }
     public required string PermissionLevel { get; init; }
 }
 

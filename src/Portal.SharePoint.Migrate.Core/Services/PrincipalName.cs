@@ -12,8 +12,8 @@ public static class PrincipalName
     {
         // A kind recorded during the crawl wins. The "group" string is checked only when that kind
         // says User, and it maps to SharePointGroup, never to an AD group.
-        if (permission.GroupKind != SpPrincipalKind.User)
-            return permission.GroupKind;
+        if (permission.PrincipalKind != SpPrincipalKind.User)
+            return permission.PrincipalKind;
 
         if (permission.PrincipalType.Equals("group", StringComparison.OrdinalIgnoreCase))
             return SpPrincipalKind.SharePointGroup;
