@@ -547,7 +547,7 @@ public sealed class MigrationEngine
 
         // Holds every web in scope, not only the webs created so far. Membership here means the
         // parent will get a node in this phase, so a child is worth deferring.
-        var created = new HashSet<string>(
+        var scopedWebIds = new HashSet<string>(
             webs.Select(web => SharePointId.Normalize(web.Id)),
             StringComparer.OrdinalIgnoreCase);
 
@@ -580,7 +580,7 @@ public sealed class MigrationEngine
                 // outside the scope never defers its child; the child is created at once, without
                 // a parent.
                 if (web.ParentId is not null
-                    && created.Contains(SharePointId.Normalize(web.ParentId))
+                    && scopedWebIds.Contains(SharePointId.Normalize(web.ParentId))
                     && !await _state.HasMappingAsync("web", web.ParentId, cancellationToken))
                 {
                     deferred.Add(web);
@@ -656,7 +656,7 @@ public sealed class MigrationEngine
     private async Task<int> MigrateSchemasAsync(CancellationToken cancellationToken)
     {
         var errors = 0;
-        var created = new List<(SpList List, string PortalId)>();
+        var mappedLists = new List<(SpList List, string PortalId)>();
 
         foreach (var list in await ListsInOrderAsync(cancellationToken))
         {
@@ -691,7 +691,7 @@ public sealed class MigrationEngine
 
                 // Lists mapped in an earlier run are included too, so each run creates only the
                 // columns that are still missing.
-                created.Add((list, portalListId));
+                mappedLists.Add((list, portalListId));
             }
             catch (Exception ex)
             {
@@ -703,7 +703,7 @@ public sealed class MigrationEngine
 
         // The columns are created in a second loop so that all lists in this run already have
         // mappings when a lookup column looks for its target.
-        foreach (var (list, portalListId) in created)
+        foreach (var (list, portalListId) in mappedLists)
         {
             try
             {
@@ -1296,12 +1296,12 @@ public sealed class MigrationEngine
             return null;
         }
 
-        var result = FieldTypeMapper.MatchOrExtendChoice(declared, text, out var wasCorrected);
+        var result = FieldTypeMapper.MatchOrExtendChoice(declared, text, out var added);
         if (string.IsNullOrEmpty(result))
         {
             return null;
         }
-        if (wasCorrected)
+        if (added)
         {
             RememberChoice(dirty, field.InternalName, result);
         }
@@ -2081,8 +2081,7 @@ public sealed class MigrationEngine
                 {
                     // A list with unique permissions gets its Portal inheritance broken. A list
                     // that inherits is left as it is.
-                    var hasUnique = await _source.ListHasUniquePermissionsAsync(list.Id, cancellationToken);
-                    if (hasUnique)
+                    if (await _source.ListHasUniquePermissionsAsync(list.Id, cancellationToken))
                     {
                         await _portal.SetInheritanceAsync(resourceType, portalListId, false, false, cancellationToken);
                     }
@@ -2124,11 +2123,11 @@ public sealed class MigrationEngine
         var groupPreparer = new PermissionGroupPreparer();
         // Preparation sees the principals of every collected permission, so each group is handled
         // once for the whole phase. No permission is written before the groups are prepared.
-        var sharepointMemberLists = pending
+        var permissions = pending
             .Select(item => item.Permission)
             .ToList();
         var report = await groupPreparer.PrepareAsync(
-            sharepointMemberLists,
+            permissions,
             principalResolver,
             _portal,
             (name, ct) => _source.ListSharePointGroupMembersAsync(name, ct),
@@ -2262,7 +2261,7 @@ public sealed class MigrationEngine
                 }
 
                 // The inherited rows are taken off before the permissions below are written.
-                if (!string.Equals(priorAction, "broken", StringComparison.Ordinal))
+                if (!string.Equals(priorAction, LibraryObjectAclPlan.Broken, StringComparison.Ordinal))
                 {
                     // The break-and-clear runs only while no earlier run has recorded "broken" for
                     // this object. Each permission written after it leaves a "permission" marker,
@@ -2272,7 +2271,7 @@ public sealed class MigrationEngine
                     await _portal.ClearFilePermissionsAsync(portalLibraryId, portalFileId, cancellationToken);
                 }
 
-                await _state.SaveMappingAsync("file-acl", portalFileId, "file", "broken", cancellationToken);
+                await _state.SaveMappingAsync("file-acl", portalFileId, "file", LibraryObjectAclPlan.Broken, cancellationToken);
                 foreach (var permission in acl.Permissions)
                 {
                     // A folder's rights are also queued as resource type "file" under the folder's
@@ -2341,13 +2340,13 @@ public sealed class MigrationEngine
                 // Same rule as for library objects. The item is cleared only before the first
                 // "broken" record, because permissions already written are skipped on later runs
                 // through their "permission" markers.
-                if (!string.Equals(priorAction, "broken", StringComparison.Ordinal))
+                if (!string.Equals(priorAction, LibraryObjectAclPlan.Broken, StringComparison.Ordinal))
                 {
                     await _portal.SetItemInheritanceAsync(portalListId, portalItemId, false, false, cancellationToken);
                     await _portal.ClearItemPermissionsAsync(portalListId, portalItemId, cancellationToken);
                 }
 
-                await _state.SaveMappingAsync("item-acl", portalItemId, "list_item", "broken", cancellationToken);
+                await _state.SaveMappingAsync("item-acl", portalItemId, "list_item", LibraryObjectAclPlan.Broken, cancellationToken);
                 foreach (var permission in acl.Permissions)
                 {
                     pending.Add(new PendingPermission(
@@ -2833,9 +2832,9 @@ public sealed class MigrationEngine
         foreach (var field in fields)
         {
             if (await _state.GetMappingAsync("field", list.Id + ":" + field.InternalName, cancellationToken)
-                is { } live)
+                is { } fieldId)
             {
-                map[field.InternalName] = live;
+                map[field.InternalName] = fieldId;
             }
         }
 
