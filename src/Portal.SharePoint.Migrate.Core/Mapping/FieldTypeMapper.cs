@@ -119,8 +119,7 @@ public static class FieldTypeMapper
         if (string.IsNullOrWhiteSpace(fieldType))
             return false;
 
-        var canonical = CanonicalSharePointType(fieldType.Trim());
-        return canonical is "Lookup" or "LookupMulti" or "FilteredLookupField";
+        return CanonicalSharePointType(fieldType.Trim()) is "Lookup" or "LookupMulti" or "FilteredLookupField";
     }
 
     public static bool IsUserFieldType(string? fieldType)
@@ -128,9 +127,8 @@ public static class FieldTypeMapper
         if (string.IsNullOrWhiteSpace(fieldType))
             return false;
 
-        var trimmed = fieldType.Trim();
         // Unlike IsLookupFieldType, this comparison is case-sensitive.
-        return trimmed is "User" or "UserMulti";
+        return fieldType.Trim() is "User" or "UserMulti";
     }
 
     public static bool IsDeferredFieldType(string? fieldType)
@@ -633,8 +631,7 @@ public static class FieldTypeMapper
         // Only a bool or a bool-parsable string counts. "1" and "yes" read as false.
         if (!settings.TryGetValue(key, out var raw) || raw is null)
             return false;
-        var v = Unwrap(raw);
-        return v switch
+        return Unwrap(raw) switch
         {
             bool b => b,
             string s when bool.TryParse(s, out var p) => p,

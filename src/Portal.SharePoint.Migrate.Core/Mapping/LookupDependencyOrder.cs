@@ -68,13 +68,13 @@ namespace Portal.SharePoint.Migrate.Core.Mapping
                 // A self-lookup never constrains the order. It only produces a note.
                 if (target == source)
                 {
-                    selfNotes.Add($"Список {Place(sourceList)}, колонка «{edge.FieldTitle}», ссылается на этот же список. Строки переносятся сразу, а ссылки проставляются следующим этапом, когда строки уже на месте.");
+                    selfNotes.Add($"Список {ListLabel(sourceList)}, колонка «{edge.FieldTitle}», ссылается на этот же список. Строки переносятся сразу, а ссылки проставляются следующим этапом, когда строки уже на месте.");
                     continue;
                 }
 
                 if (!byId.ContainsKey(target))
                 {
-                    missingNotes.Add($"Список {Place(sourceList)}, колонка «{edge.FieldTitle}», ссылается на список, которого нет в области переноса. Колонка не создаётся, пока этот список не войдёт в перенос.");
+                    missingNotes.Add($"Список {ListLabel(sourceList)}, колонка «{edge.FieldTitle}», ссылается на список, которого нет в области переноса. Колонка не создаётся, пока этот список не войдёт в перенос.");
                     continue;
                 }
 
@@ -164,7 +164,7 @@ namespace Portal.SharePoint.Migrate.Core.Mapping
                 }
                 else
                 {
-                    edgeNotes.Add($"Список {Place(sourceList)}, колонка «{edge.FieldTitle}», ссылается на {Place(targetList)}. Сначала переносится {Place(targetList)}.");
+                    edgeNotes.Add($"Список {ListLabel(sourceList)}, колонка «{edge.FieldTitle}», ссылается на {ListLabel(targetList)}. Сначала переносится {ListLabel(targetList)}.");
                 }
             }
 
@@ -227,7 +227,7 @@ namespace Portal.SharePoint.Migrate.Core.Mapping
             return first + "|" + second;
         }
 
-        private static string Place(LookupListRef list)
+        private static string ListLabel(LookupListRef list)
         {
             if (!string.IsNullOrWhiteSpace(list.WebTitle))
             {

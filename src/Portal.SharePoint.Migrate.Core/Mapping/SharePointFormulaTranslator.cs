@@ -964,7 +964,7 @@ public static class SharePointFormulaTranslator
                 var c = text[i];
                 if (c is 'Y' or 'y')
                 {
-                    var n = Run(text, i, 'y', 'Y');
+                    var n = RunLength(text, i, 'y', 'Y');
                     sb.Append('y', n);
                     i += n - 1;
                     continue;
@@ -972,7 +972,7 @@ public static class SharePointFormulaTranslator
 
                 if (c is 'D' or 'd')
                 {
-                    var n = Run(text, i, 'd', 'D');
+                    var n = RunLength(text, i, 'd', 'D');
                     sb.Append('d', n);
                     i += n - 1;
                     continue;
@@ -980,7 +980,7 @@ public static class SharePointFormulaTranslator
 
                 if (c is 'H' or 'h')
                 {
-                    var n = Run(text, i, 'h', 'H');
+                    var n = RunLength(text, i, 'h', 'H');
                     // With an AM/PM marker hours are 12-hour 'h', as in Excel; otherwise 24-hour 'H'.
                     sb.Append(twelveHour ? 'h' : 'H', n);
                     i += n - 1;
@@ -989,7 +989,7 @@ public static class SharePointFormulaTranslator
 
                 if (c is 'S' or 's')
                 {
-                    var n = Run(text, i, 's', 'S');
+                    var n = RunLength(text, i, 's', 'S');
                     // .NET custom formats have no seconds token longer than "ss", so longer runs
                     // are capped at two.
                     sb.Append('s', Math.Min(n, 2));
@@ -999,7 +999,7 @@ public static class SharePointFormulaTranslator
 
                 if (c is 'M' or 'm')
                 {
-                    var n = Run(text, i, 'm', 'M');
+                    var n = RunLength(text, i, 'm', 'M');
                     // Example: "dd.mm.yyyy hh:mm" becomes "dd.MM.yyyy HH:mm". The first run is the
                     // month; the second follows hours and is minutes.
                     sb.Append(IsMinutes(text, i) ? 'm' : 'M', n);
@@ -1015,7 +1015,7 @@ public static class SharePointFormulaTranslator
             return sb.Length == 1 ? "%" + sb : sb.ToString();
         }
 
-        private static int Run(string text, int index, char a, char b)
+        private static int RunLength(string text, int index, char a, char b)
         {
             var n = 0;
             while (index + n < text.Length && (text[index + n] == a || text[index + n] == b))

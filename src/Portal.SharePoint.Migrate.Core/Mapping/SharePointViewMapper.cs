@@ -358,12 +358,11 @@ public static class SharePointViewMapper
       {
         // Collects every Value under the node at any depth, dropping empty ones; the list may end
         // up empty.
-        var values = node.Descendants()
+        value = node.Descendants()
           .Where(element => element.Name.LocalName.Equals("Value", StringComparison.OrdinalIgnoreCase))
           .Select(ReadValue)
           .Where(item => item is not null)
           .ToList();
-        value = values;
       }
       else
       {

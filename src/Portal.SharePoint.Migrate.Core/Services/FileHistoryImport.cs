@@ -53,12 +53,12 @@ public sealed class FileHistoryImporter
         var pending = new List<SpFileVersion>();
         // Becomes true if any version of this file carries a state key, meaning this migrator has
         // already worked on it.
-        bool alreadyArchived = false;
+        bool anyVersionImported = false;
         foreach (var version in previous)
         {
             var key = FileVersionOrder.StateKey(file.Id, version.Id);
             if (await isImported(key, cancellationToken))
-                alreadyArchived = true;
+                anyVersionImported = true;
             else
                 pending.Add(version);
         }
@@ -70,7 +70,7 @@ public sealed class FileHistoryImporter
         bool started = await isImported(startedKey, cancellationToken);
 
         // Файл мигрирован не нами, а в истории Portal уже есть версии: их не трогаем и ничего не переносим.
-        if (!started && !alreadyArchived &&
+        if (!started && !anyVersionImported &&
             await target.CountArchivedVersionsAsync(portalLibraryId, portalFileId, cancellationToken) > 0)
         {
             return new FileHistoryImportResult

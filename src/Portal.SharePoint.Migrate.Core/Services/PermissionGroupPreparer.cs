@@ -239,11 +239,11 @@ public sealed class PermissionGroupPreparer
         {
             // Группа могла уже существовать: после сброса кэша она ищется повторно и используется найденная.
             resolver.ClearCache();
-            var created = await resolver.ResolveAsync(
+            var existing = await resolver.ResolveAsync(
                 permission.PrincipalLogin, "group", permission.PrincipalEmail, permission.PrincipalDisplayName, cancellationToken);
-            if (created is null)
+            if (existing is null)
                 throw;
-            groupId = created.Id;
+            groupId = existing.Id;
         }
 
         string? readError = null;
