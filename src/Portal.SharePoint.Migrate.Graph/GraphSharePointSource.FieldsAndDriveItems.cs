@@ -42,9 +42,9 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         }
     }
 
-    private async IAsyncEnumerable<DriveItem?> EnumerateDriveItemsAsync(
+    private async IAsyncEnumerable<DriveItem> EnumerateDriveItemsAsync(
       string listId,
-      [EnumeratorCancellation] CancellationToken cancellationToken = default (CancellationToken))
+      [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         var webId = await ResolveWebIdForListAsync(listId, cancellationToken);
         var drive = await _graph.Sites[webId].Lists[listId].Drive

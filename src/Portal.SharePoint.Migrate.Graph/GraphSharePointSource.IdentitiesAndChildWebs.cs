@@ -24,9 +24,8 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         if (identity?.User is { } u)
         {
             // Login falls back from display name to id to the resource id, so it is never null.
-            string login = u.DisplayName ?? u.Id ?? resourceId;
             return new SpPermission { ResourceKind = resourceKind, ResourceId = resourceId, PrincipalType = "user", PrincipalKind = SpPrincipalKind.User,
-                PrincipalLogin = login, PrincipalDisplayName = u.DisplayName, PermissionLevel = level };
+                PrincipalLogin = u.DisplayName ?? u.Id ?? resourceId, PrincipalDisplayName = u.DisplayName, PermissionLevel = level };
         }
         if (identity?.SiteGroup is { } sg)
         {

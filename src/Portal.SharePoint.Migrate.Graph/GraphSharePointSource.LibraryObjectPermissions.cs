@@ -27,7 +27,7 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
         var listGuid = NormalizeListGuid(listId);
         // Paths are matched case-insensitively. A later item with the same normalized path
         // replaces an earlier one.
-        var permissionsByPath = new Dictionary<string, SpLibraryListItem>(StringComparer.OrdinalIgnoreCase);
+        var restItemsByPath = new Dictionary<string, SpLibraryListItem>(StringComparer.OrdinalIgnoreCase);
 
         var itemsUrl = $"{webUrl.TrimEnd('/')}/_api/web/lists(guid'{listGuid}')/items?$select=Id,FileRef,FileSystemObjectType,HasUniqueRoleAssignments&$top=200";
         var pageCount = 0;
@@ -44,7 +44,7 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
             {
                 var key = LibraryObjectPath.Normalize(item.FileRef);
                 if (key.Length > 0)
-                    permissionsByPath[key] = item;
+                    restItemsByPath[key] = item;
             }
 
             itemsUrl = SharePointRoleAssignmentParser.ReadNextLink(doc.RootElement);
@@ -59,7 +59,7 @@ public sealed partial class GraphSharePointSource : ISharePointSource, IFileVers
             var path = LibraryObjectPath.Normalize(item.WebUrl);
             // Drive entries with no matching REST item by path are dropped, because their rights
             // are unknown.
-            if (path.Length == 0 || !permissionsByPath.TryGetValue(path, out var metadata))
+            if (path.Length == 0 || !restItemsByPath.TryGetValue(path, out var metadata))
                 continue;
             // If the REST item and the drive entry disagree on folder versus file, the path match
             // is not trusted and the entry is skipped.

@@ -23,15 +23,15 @@ namespace Portal.SharePoint.Migrate.Graph
             }
 
             var webUrl = await this.ResolveWebUrlForListAsync(listId, cancellationToken);
-            var normalized = NormalizeListGuid(listId);
+            var listGuid = NormalizeListGuid(listId);
             // Trimming avoids a double slash when the site URL ends with one.
-            var relative = webUrl.TrimEnd('/') + "/_api/web/lists(guid'" + normalized + "')/RoleAssignments?$expand=Member,RoleDefinitionBindings";
+            var url = webUrl.TrimEnd('/') + "/_api/web/lists(guid'" + listGuid + "')/RoleAssignments?$expand=Member,RoleDefinitionBindings";
             // The document stays open across every yield and is disposed when enumeration ends or
             // the caller disposes the enumerator.
-            using var doc = await this.GetSharePointJsonAsync(relative, cancellationToken);
-            foreach (var p in SharePointRoleAssignmentParser.Parse(doc.RootElement, listId))
+            using var doc = await this.GetSharePointJsonAsync(url, cancellationToken);
+            foreach (var permission in SharePointRoleAssignmentParser.Parse(doc.RootElement, listId))
             {
-                yield return p;
+                yield return permission;
             }
         }
 

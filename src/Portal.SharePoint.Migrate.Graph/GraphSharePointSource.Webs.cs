@@ -11,14 +11,14 @@ namespace Portal.SharePoint.Migrate.Graph;
 /// <summary>
 /// Enumerates a SharePoint site through Microsoft Graph: the web tree,
 /// draft-inclusive list items and document libraries. Implements
-/// <see cref="ISharePointSource"/>, the same contract as the EWS source —
+/// <see cref="ISharePointSource"/>, the same contract as the on-premises source —
 /// the import engine only sees Core models.
 /// </summary>
 public sealed partial class GraphSharePointSource : ISharePointSource, IFileVersionSource, IAsyncDisposable
 {
     /// <summary>
     /// Enumerates the root web and all sub-webs, recursively:
-    /// root first, children before grandchildren (<c>Parent</c> is always set).
+    /// root first, each web followed by its sub-webs (<c>ParentId</c> is set on all but the root).
     /// </summary>
     public async IAsyncEnumerable<SpWeb> EnumerateWebsAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
