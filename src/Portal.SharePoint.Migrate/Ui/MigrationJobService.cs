@@ -466,7 +466,7 @@ public sealed partial class MigrationJobService
     public async Task<DiscoveryReport> DiscoverAsync(string id, CancellationToken cancellationToken = default)
     {
         var session = GetSession(id);
-        var report = await RunExclusiveAsync(session, "discover", async (engine, ct) =>
+        return await RunExclusiveAsync(session, "discover", async (engine, ct) =>
         {
             var discovery = await engine.DiscoverAsync(ct);
             // Stored only when discovery returns; a failed or cancelled discovery keeps the
@@ -474,7 +474,6 @@ public sealed partial class MigrationJobService
             session.LastDiscover = discovery;
             return discovery;
         }, cancellationToken);
-        return report;
     }
 
     public Task PlanAsync(string id, CancellationToken cancellationToken = default)
@@ -561,7 +560,7 @@ public sealed partial class MigrationJobService
         var session = GetSession(id);
         await using var state = await MigrationStateStore.OpenAsync(session.Config.Options.StateFile, cancellationToken);
         var summary = await state.GetStatusSummaryAsync(cancellationToken);
-        var groups = await state.GetErrorGroupsAsync(20, cancellationToken);
+        var errorGroups = await state.GetErrorGroupsAsync(20, cancellationToken);
         var prompt = _groupPrompt.Snapshot();
         return new
         {
@@ -577,11 +576,11 @@ public sealed partial class MigrationJobService
             mappedObjects = summary.MappedObjects,
             totalErrors = summary.TotalErrors,
             checkpoints = summary.Checkpoints.Select(c => new { phase = c.Phase, status = c.Status, completedAt = c.CompletedAt, errorCount = c.ErrorCount }),
-            recentErrors = groups.Select(e => new { phase = e.Phase, message = e.Message, count = e.Count, timestamp = e.Timestamp }),
-            groupPrompt = prompt.Item1 is null || prompt.Item1.Count == 0 ? null : new
+            recentErrors = errorGroups.Select(e => new { phase = e.Phase, message = e.Message, count = e.Count, timestamp = e.Timestamp }),
+            groupPrompt = prompt.LocalGroups is null || prompt.LocalGroups.Count == 0 ? null : new
             {
-                groups = prompt.Item1,
-                missingAdGroups = prompt.Item2 ?? Array.Empty<string>()
+                groups = prompt.LocalGroups,
+                missingAdGroups = prompt.AdGroups ?? Array.Empty<string>()
             },
             groupReport = ReadGroupReport(session),
             discover = session.LastDiscover is null ? null : new
