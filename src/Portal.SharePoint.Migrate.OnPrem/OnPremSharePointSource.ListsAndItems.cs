@@ -141,14 +141,14 @@ public sealed partial class OnPremSharePointSource
     }
 
     /// <summary>Folders and files of a library; ObjectId is the UniqueId, as SpFolder.Id and SpFile.Id.</summary>
-    private IEnumerable<OnPremLibraryItem> ReadLibraryItems(List list, CancellationToken cancellationToken)
+    private IEnumerable<OnPremListItem> ReadLibraryItems(List list, CancellationToken cancellationToken)
         => ReadItems(list, item => FormatUniqueId(item["UniqueId"]), cancellationToken);
 
     /// <summary>Items of a list; ObjectId is the item id, as SpListItem.Id.</summary>
-    private IEnumerable<OnPremLibraryItem> ReadListItems(List list, CancellationToken cancellationToken)
+    private IEnumerable<OnPremListItem> ReadListItems(List list, CancellationToken cancellationToken)
         => ReadItems(list, item => item.Id.ToString(), cancellationToken);
 
-    private IEnumerable<OnPremLibraryItem> ReadItems(
+    private IEnumerable<OnPremListItem> ReadItems(
         List list,
         Func<ListItem, string> objectId,
         CancellationToken cancellationToken)
@@ -171,7 +171,7 @@ public sealed partial class OnPremSharePointSource
                     item => item["UniqueId"]));
             Query();
             foreach (var item in page)
-                yield return new OnPremLibraryItem(
+                yield return new OnPremListItem(
                     item.Id,
                     objectId(item),
                     item.FileSystemObjectType == FileSystemObjectType.Folder,

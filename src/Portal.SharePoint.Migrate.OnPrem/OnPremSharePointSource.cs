@@ -117,7 +117,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         return Task.FromResult(list.HasUniqueRoleAssignments);
     }
 
-    private readonly record struct OnPremLibraryItem(
+    private readonly record struct OnPremListItem(
         int ItemId,
         string ObjectId,
         bool IsFolder,
@@ -262,10 +262,10 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             // GetFormDigestDirect call therefore goes out without one.
             if (_formDigest is null)
                 return;
-            var url = args.WebRequestExecutor.WebRequest.RequestUri.AbsolutePath;
+            var path = args.WebRequestExecutor.WebRequest.RequestUri.AbsolutePath;
             // The digest header is set only on requests whose path contains client.svc. Other
             // endpoints get only the credential and cookies.
-            if (url.Contains("client.svc", StringComparison.OrdinalIgnoreCase))
+            if (path.Contains("client.svc", StringComparison.OrdinalIgnoreCase))
                 args.WebRequestExecutor.RequestHeaders["X-RequestDigest"] =
                     _formDigest.DigestValue;
         };
@@ -317,10 +317,10 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
     {
         for (var current = exception; current is not null; current = current.InnerException)
         {
-            if (current is WebException { Response: HttpWebResponse response }
+            if (current is WebException { Response: HttpWebResponse response } webException
                 && response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized)
             {
-                message = OnPremWindowsSession.ExplainWebException((WebException)current);
+                message = OnPremWindowsSession.ExplainWebException(webException);
                 return true;
             }
             // This text fallback covers failures that carry the status only in their message. The
@@ -469,8 +469,8 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
     {
         var map = new Dictionary<string, object?>();
         if (note is { RichText: true }) map["richText"] = true;
-        if (choice is { } c) map["choices"] = c.Choices.Cast<string>().ToList();
-        if (multiChoice is not null) map["choices"] = multiChoice.Choices.Cast<string>().ToList();
+        if (choice is not null) map["choices"] = choice.Choices.ToList();
+        if (multiChoice is not null) map["choices"] = multiChoice.Choices.ToList();
         if (lookup is not null)
         {
             map["lookupListId"] = lookup.LookupList;
@@ -520,7 +520,6 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         };
     }
 
-#pragma warning disable CS1998
     public async IAsyncEnumerable<SpField> EnumerateFieldsAsync(
         string listId,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -540,7 +539,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             {
                 // FieldCalculated is collected in a separate switch, so a calculated field can
                 // also land in one of the dictionaries below.
-                case FieldType.Calculated and var _ when field is FieldCalculated typed:
+                case FieldType.Calculated when field is FieldCalculated typed:
                     calculated.Add(typed.Id, typed); break;
             }
             switch (field)
@@ -586,7 +585,6 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
             };
         }
     }
-#pragma warning restore CS1998
 
     private async IAsyncEnumerable<SpFile> EnumerateFileItemsAsync(
         Folder folder,
@@ -709,7 +707,6 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         }
         while (position is not null);
     }
-#pragma warning restore CS1998
 
     public async IAsyncEnumerable<SpListView> EnumerateViewsAsync(
         string listId,
@@ -799,36 +796,36 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var baseAssignments = securable.RoleAssignments;
+        var roleAssignments = securable.RoleAssignments;
         Context.Load(
-            baseAssignments,
+            roleAssignments,
             collection => collection.Include(
                 assignment => assignment.PrincipalId,
                 assignment => assignment.Member,
                 assignment => assignment.RoleDefinitionBindings));
         Query();
-        foreach (var assignment in baseAssignments.Cast<RoleAssignment>())
+        foreach (var assignment in roleAssignments)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var bindings = assignment.RoleDefinitionBindings;
             // Assignments with no role bindings produce no permission.
             if (bindings.Count == 0)
                 continue;
-            // Only role names that map to legacy rights are kept, ordered by rank from highest
+            // Only role names that map to a permission level are kept, ordered by rank from highest
             // down. OrderByDescending is stable, so equal ranks keep their server order.
-            var rights = bindings.Cast<RoleDefinition>()
-                .Select(b => new { b.Name, Rank = OnPremLegacyPermissionTokens.RankFromRoleName(b.Name) })
-                .Where(item => OnPremLegacyPermissionTokens.TryRoleToLegacyRights(item.Name, out _))
+            var rights = bindings
+                .Select(b => new { b.Name, Rank = OnPremPermissionLevels.RankFromRoleName(b.Name) })
+                .Where(item => OnPremPermissionLevels.TryMapRoleToLevel(item.Name, out _))
                 .OrderByDescending(item => item.Rank)
                 .ToList();
             if (rights.Count == 0)
                 continue;
-            // Each principal yields at most one permission, carrying the highest-ranked rights.
+            // Each principal yields at most one permission, carrying the highest-ranked level.
             var strongest = rights[0];
-            if (!OnPremLegacyPermissionTokens.TryRoleToLegacyRights(strongest.Name, out var rightsValue))
+            if (!OnPremPermissionLevels.TryMapRoleToLevel(strongest.Name, out var level))
                 continue;
             var loginName = assignment.Member?.LoginName;
-            if (!OnPremLegacyPermissionTokens.TryMapLegacyRightsToScope(rightsValue, out _))
+            if (!OnPremPermissionLevels.TryGetLevelGrantedOnObject(level, out _))
                 continue;
             var kind = !string.IsNullOrWhiteSpace(loginName) && loginName.Contains('|')
                 ? SpPrincipalKind.User
@@ -840,7 +837,7 @@ public sealed partial class OnPremSharePointSource(SourceConfig config)
                 PrincipalLogin = loginName ?? assignment.PrincipalId.ToString(),
                 PrincipalType = kind == SpPrincipalKind.User ? "user" : "group",
                 PrincipalKind = kind,
-                PermissionLevel = rightsValue
+                PermissionLevel = level
             };
         }
     }
