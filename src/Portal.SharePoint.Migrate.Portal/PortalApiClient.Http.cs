@@ -46,7 +46,7 @@ public sealed partial class PortalApiClient
 
     private static JsonContent Body(object body) => JsonContent.Create(body, options: Json);
 
-    private static MultipartFormDataContent Upload(Stream content, string fileName, string? contentType)
+    private static MultipartFormDataContent UploadForm(Stream content, string fileName, string? contentType)
     {
         var file = new StreamContent(content);
         file.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(contentType) ? "application/octet-stream" : contentType);

@@ -21,7 +21,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
 
     private readonly TargetConfig _target;
     private readonly HttpClient _http;
-    private readonly SemaphoreSlim _signIn = new(1, 1);
+    private readonly SemaphoreSlim _signInLock = new(1, 1);
     private volatile string? _token;
 
     public PortalApiClient(TargetConfig target)
@@ -33,25 +33,24 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     public void Dispose()
     {
         _http.Dispose();
-        _signIn.Dispose();
+        _signInLock.Dispose();
     }
 
     public async Task AuthenticateAsync(CancellationToken cancellationToken)
     {
         if (_token is not null)
             return;
-        await _signIn.WaitAsync(cancellationToken);
+        await _signInLock.WaitAsync(cancellationToken);
         try
         {
             if (_token is not null)
                 return;
-            var answer = await SendAsync<TokenAnswer>(HttpMethod.Post, "auth/login",
-                Body(new { _target.Username, _target.Password }), cancellationToken, signIn: false);
-            _token = answer.Token;
+            _token = (await SendAsync<TokenAnswer>(HttpMethod.Post, "auth/login",
+                Body(new { _target.Username, _target.Password }), cancellationToken, signIn: false)).Token;
         }
         finally
         {
-            _signIn.Release();
+            _signInLock.Release();
         }
     }
 
@@ -186,8 +185,8 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
                 return (await SendAsync<ViewWire>(HttpMethod.Put, $"{path}/{Escape(defaultView.Id)}", Body(body), cancellationToken)).Id;
         }
 
-        var created = new { Title = title, Slug = slug, SortOrder = sortOrder, Config = config, IsDefault = adoptDefault };
-        return (await SendAsync<ViewWire>(HttpMethod.Post, path, Body(created), cancellationToken)).Id;
+        var createBody = new { Title = title, Slug = slug, SortOrder = sortOrder, Config = config, IsDefault = adoptDefault };
+        return (await SendAsync<ViewWire>(HttpMethod.Post, path, Body(createBody), cancellationToken)).Id;
     }
 
     // ---- list rows and attachments ----
@@ -210,7 +209,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
 
     public async Task<string> UploadAttachmentAsync(string listId, string itemRef, string fileName, Stream content, string? contentType, CancellationToken cancellationToken)
     {
-        using var form = Upload(content, fileName, contentType);
+        using var form = UploadForm(content, fileName, contentType);
         return (await SendAsync<IdAnswer>(HttpMethod.Post, $"lists/{Escape(listId)}/items/{Escape(itemRef)}/attachments", form, cancellationToken)).Id;
     }
 
@@ -226,7 +225,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     public async Task<string> UploadFileAsync(string libraryId, string fileName, Stream content, string? parentFolderId, string? mimeType,
         CancellationToken cancellationToken, Dictionary<string, object?>? fieldValues = null)
     {
-        using var form = Upload(content, fileName, mimeType);
+        using var form = UploadForm(content, fileName, mimeType);
         AddText(form, "parent_id", parentFolderId);
         AddText(form, "mime_type", mimeType);
         AddText(form, "field_values", fieldValues is null ? null : JsonSerializer.Serialize(fieldValues, Json));
@@ -247,7 +246,7 @@ public sealed partial class PortalApiClient : IPortalTarget, IDisposable
     public async Task ImportPriorFileVersionAsync(string portalLibraryId, string portalFileId, Stream content, string fileName,
         string? mimeType, string? comment, DateTimeOffset? createdAt, CancellationToken cancellationToken)
     {
-        using var form = Upload(content, fileName, mimeType);
+        using var form = UploadForm(content, fileName, mimeType);
         AddText(form, "mime_type", mimeType);
         AddText(form, "comment", comment);
         AddText(form, "created_at", createdAt?.ToString("o", CultureInfo.InvariantCulture));
